@@ -1,0 +1,10 @@
+namespace MiviRen
+{
+    /// <summary>
+    /// Adds a content field, filled by name from a content column.
+    /// </summary>
+    class ExtActivityInfo : ActivityInfo
+    {
+        public string content;
+    }
+}
