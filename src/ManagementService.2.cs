@@ -4,9 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using MiviRen;
-using MiviRen.Management;
-using MiviRen.Management.Protocol;
-using MiviRen.Web.WebServiceProtocol;
 
 // 122.(Player)GM - 活动配置
 namespace MiviRen

@@ -5,10 +5,6 @@ using System.Reflection;
 
 using MySql.Data.MySqlClient;
 
-using Management.Protocol;
-
-using MiviRen.Servers;
-
 namespace MiviRen {
     partial class ManagementService : ServiceBase,
         ICDKeyProtocolImpl,

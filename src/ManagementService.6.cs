@@ -26,8 +26,6 @@ namespace MiviRen
         ISuggestProtocolImpl,
         IUserProtocolImpl
     {
-        private static List<ServerItem> Servers;
-
         public ManagementService(ProtocolFlag flags = 0)
             : base(flags)
         {

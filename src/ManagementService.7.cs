@@ -5,7 +5,6 @@ using System.Text;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Web;
-using Management.Protocol;
 using MySql.Data.MySqlClient;
 
 namespace MiviRen

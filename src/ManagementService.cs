@@ -1,23 +1,3 @@
-using MiviRen.Management.Protocol.Model;
-using MiviRen.Management.Protocol;
-using MiviRen.Management.Protocol.ActivityProtocol;
-using MiviRen.Management.Protocol.AnnounceProtocol;
-using MiviRen.Management.Protocol.AuthProtocol;
-using MiviRen.Management.Protocol.CDKeyProtocol;
-using MiviRen.Management.Protocol.MailProtocol;
-using MiviRen.Management.Protocol.NoticeProtocol;
-using MiviRen.Management.Protocol.PlatformProtocol;
-using MiviRen.Management.Protocol.PlayerBanProtocol;
-using MiviRen.Management.Protocol.PlayerFakeRechargeProtocol;
-using MiviRen.Management.Protocol.PlayerOperationProtocol;
-using MiviRen.Management.Protocol.PlayerQueryProtocol;
-using MiviRen.Management.Protocol.PlayerRechargeProtocol;
-using MiviRen.Management.Protocol.PlayerRetentionProtocol;
-using MiviRen.Management.Protocol.RunSQLProtocol;
-using MiviRen.Management.Protocol.ServerProtocol;
-using MiviRen.Management.Protocol.StatisticsProtocol;
-using MiviRen.Management.Protocol.SuggestProtocol;
-using MiviRen.Management.Protocol.UserProtocol;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
@@ -38,7 +18,6 @@ namespace MiviRen
 	{
 		private WebServiceHolder _ws;
 		private const string SALT = "YOUR_SALT_HERE";
-		private static List<ServerItem> Servers;
 		#region CDKey
 		void ICDKeyProtocolImpl.addCDKeyGift(WebServiceContext ctx, string session, int serial, string name, string desc, string content, int tag)
 		{

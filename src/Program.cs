@@ -8,6 +8,7 @@ namespace MiviRen
     {
         public static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var context = new ServiceContext();
 
             // Logs each inner exception in the chain, then logs the innermost one as fatal and

@@ -11,13 +11,13 @@ namespace MiviRen
     {
         public int lv;
         public int grade;
-        public int award;
+        public string award;
 
         public System.Collections.Generic.List<Item> parsedAward;
 
         public bool Parse()
         {
-            // award is an int here, unlike the string award columns in the other tables.
+            // award is an item string, like the reward columns in the other tables.
             parsedAward = ExtMethods.ToItemList(award, GameTables.itemSeparator1, GameTables.itemSeparator2);
 
             return true;
@@ -67,22 +67,22 @@ namespace MiviRen
     {
         public int id;
         public int type;
-        public int day0;
-        public int day1;
-        public int day2;
-        public int day3;
-        public int day4;
-        public int day5;
-        public int day6;
-        public int day7;
-        public int day8;
-        public int day9;
-        public int day10;
-        public int day11;
-        public int day12;
-        public int day13;
-        public int day14;
-        public int day15;
+        public string day0;
+        public string day1;
+        public string day2;
+        public string day3;
+        public string day4;
+        public string day5;
+        public string day6;
+        public string day7;
+        public string day8;
+        public string day9;
+        public string day10;
+        public string day11;
+        public string day12;
+        public string day13;
+        public string day14;
+        public string day15;
         public string day16;
         public string day17;
         public string day18;
@@ -100,8 +100,7 @@ namespace MiviRen
         public string day30;
 
         /// <summary>
-        /// Holds 31 entries, matching day0..day30. day16 onward are strings while earlier days are
-        /// ints; both are converted by ToItem.
+        /// Holds 31 entries, matching day0..day30; each day string is converted by ToItem.
         /// </summary>
         public Item[] parsedReward = new Item[31];
 
@@ -151,7 +150,7 @@ namespace MiviRen
         public int id;
         public int type; // 0:钻石，1:代币
         public int cost; 
-        public int reward;
+        public string reward;
         public int recharge;
 
         public Item parsedReward;
