@@ -964,7 +964,7 @@ namespace MiviRen
 			DateTime end = DateTime.Parse(endTime);
 			this.checkActivityTime(start, end);
 			string file = null;
-			bool flag = ctx.RequestFormat == WSMessageFormat.JSON_GZIP;
+			bool flag = ctx.RequestFormat == WSMessageFormat.MultipartFormData;
 			if (flag)
 			{
 				file = this.parseEventData(ctx, type);
