@@ -206,7 +206,7 @@ namespace MiviRen
 
         protected ServiceBase(ProtocolFlag flags)
         {
-            Context = (ServiceContext)SynchronizationContext.Current;
+            Context = SynchronizationContext.Current as ServiceContext;
         }
 
         protected void UpdateStatus(ServiceStatus status)

@@ -58,7 +58,7 @@ namespace MiviRen
                     }
                 }
                 var dataStart = headerEnd + 4;
-                part.Data = body.Skip(dataStart).Take(next - 2 - dataStart).ToArray();
+                part.Data = body[dataStart..(next - 2)];
                 parts.Add(part);
                 at = next;
             }
@@ -67,13 +67,8 @@ namespace MiviRen
 
         static int IndexOf(byte[] data, byte[] value, int from)
         {
-            for (var i = from; i <= data.Length - value.Length; i++)
-            {
-                var j = 0;
-                while (j < value.Length && data[i + j] == value[j]) j++;
-                if (j == value.Length) return i;
-            }
-            return -1;
+            var at = data.AsSpan(from).IndexOf(value);
+            return at < 0 ? -1 : at + from;
         }
     }
 
