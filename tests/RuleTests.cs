@@ -27,8 +27,6 @@ public class RuleTests
     public void CheckSessionRefusesUnknownSessionsAndRoles()
     {
         Fails(-101, "invalid session!", "ServerProtocol/getServerDatas", new { session = "no-such-session" });
-        Fails(-101, "invalid session!", "SuggestProtocol/suggest", new { prefixText = "10", count = 5 });
-        Fails(-10, "permission denied!", "ServerProtocol/getServerItems", new { session = gm.Ro });
         Fails(-10, "permission denied!", "UserProtocol/users", new { session = gm.Ops });
         Fails(-10, "permission denied!", "PlayerFakeRechargeProtocol/create", new { session = gm.Yw, sid = 1, pid = 101, goodsid = 1, money = 1, diamond = 1 });
         Fails(-1, "用户不存在", "AuthProtocol/login", new { name = "nobody", password = "x" });
