@@ -82,7 +82,7 @@ namespace MiviRen
         public NameValueCollection QueryString { get; private set; }
         public byte[] RawRequestBody { get; private set; }
         public WSMessageFormat RequestFormat { get; private set; }
-        public bool Closed { get; private set; }
+        internal bool Closed { get; private set; }
 
         public WebServiceContext(HttpListenerContext http, byte[] body)
         {
@@ -223,6 +223,18 @@ namespace MiviRen
         }
 
         void Handle(HttpListenerContext http, byte[] body)
+        {
+            try
+            {
+                Serve(http, body);
+            }
+            catch (Exception e)
+            {
+                Log.Error("webservice: {0} {1}", http.Request.Url.AbsolutePath, e.Message);
+            }
+        }
+
+        void Serve(HttpListenerContext http, byte[] body)
         {
             MethodInfo method;
             if (!_methods.TryGetValue(http.Request.Url.AbsolutePath.TrimEnd('/'), out method))
