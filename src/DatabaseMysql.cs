@@ -273,7 +273,7 @@ namespace MiviRen
                 }
             }
             List<T> result = new List<T>();
-            var reader = cmd.ExecuteReader();
+            using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
                 T item = new T();
@@ -284,8 +284,6 @@ namespace MiviRen
                 }
                 result.Add(item);
             }
-            // An exception thrown while reading skips this Close, leaving the reader open on the
-            // connection.
             reader.Close();
             return result;
         }
@@ -294,7 +292,7 @@ namespace MiviRen
         /// Output parameters are not copied back here. Their values only become available after the
         /// caller closes the reader.
         /// </summary>
-        public static MySqlDataReader ExecuteStoredProcedureWithReader(MySqlConnection conn, string funcName, object paramStruct = null)
+        public static MySqlDataReader ExecuteStoredProcedureWithReader(MySqlConnection conn, string funcName, object paramStruct = null, CommandBehavior behavior = CommandBehavior.Default)
         {
             var cmd = new MySqlCommand(funcName, conn);
             cmd.CommandType = CommandType.StoredProcedure;
@@ -313,7 +311,7 @@ namespace MiviRen
                     cmd.Parameters[pname].Direction = dir;
                 }
             }
-            return cmd.ExecuteReader();
+            return cmd.ExecuteReader(behavior);
         }
         #endregion
         #region Core
@@ -513,16 +511,17 @@ namespace MiviRen
         /// </summary>
         public static MySqlDataReader ExecuteStoredProcedureWithReader(string funcName, object paramStruct = null)
         {
-            // The finally block closes the connection before the caller reads the returned reader.
+            // Closing the returned reader closes the connection.
             var conn = new MySqlConnection(ConnectionString);
             try
             {
                 conn.Open();
-                return ExecuteStoredProcedureWithReader(conn, funcName, paramStruct);
+                return ExecuteStoredProcedureWithReader(conn, funcName, paramStruct, CommandBehavior.CloseConnection);
             }
-            finally
+            catch
             {
                 conn.Close();
+                throw;
             }
         }
 

@@ -27,7 +27,7 @@ namespace MiviRen
       {
          List<int> list = new List<int>();
          // With no separator given, Split breaks on whitespace.
-         string[] arr = str.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+         string[] arr = (str ?? "").Split(separator, StringSplitOptions.RemoveEmptyEntries);
          int n = arr.Length;
          if (n == 0)
          {
@@ -158,9 +158,9 @@ namespace MiviRen
          int n = arr.Count;
          for (int i = 0; i < n; ++i)
          {
-            // Each position swaps with an index drawn from the whole list, and the list is changed
-            // in place.
-            var j = r.Next(n);
+            // Each position swaps with an index drawn from itself to the end (Fisher-Yates), and
+            // the list is changed in place.
+            var j = r.Next(i, n);
             T elem = arr[j];
             arr[j] = arr[i];
             arr[i] = elem;

@@ -45,6 +45,7 @@ namespace MiviRen
             , int sid, int? sort, int? p0, string name, string startTime, string endTime
             )
         {
+            var user = CheckSession(ctx, session);
             DateTime start = DateTime.Parse(startTime);
             DateTime end = DateTime.Parse(endTime);
             checkActivityTime(start, end);
@@ -67,6 +68,7 @@ namespace MiviRen
         void IPlayerActivityProtocolImpl.modifyActivityByIdAsync(WebServiceContext ctx, string session, int id
             , int sid, int? sort, int? p0, string name, string startTime, string endTime)
         {
+            var user = CheckSession(ctx, session);
             DateTime start = DateTime.Parse(startTime);
             DateTime end = DateTime.Parse(endTime);
             checkActivityTime(start, end);
@@ -89,6 +91,7 @@ namespace MiviRen
         void IPlayerActivityProtocolImpl.modifyActivityByTypeBatchAsync(WebServiceContext ctx, string session, int type
             , string sids, int? sort, int? p0, string name, string startTime, string endTime)
         {
+            var user = CheckSession(ctx, session);
             DateTime start = DateTime.Parse(startTime);
             DateTime end = DateTime.Parse(endTime);
             checkActivityTime(start, end);
@@ -202,6 +205,7 @@ namespace MiviRen
 
         void IPlayerActivityProtocolImpl.exportCSV(WebServiceContext ctx, string session, string sids, string name, int? type, int? state, string fn)
         {
+            var user = CheckSession(ctx, session);
             var servers = getServers(sids, ',');
             exportCSV(ctx, servers, type, state, name, fn);
         }
@@ -259,8 +263,9 @@ namespace MiviRen
             ExecuteSQL(server, sql, server.sid, act, content);
         }
 
-        void IPlayerActivityProtocolImpl.uploadEventReward(WebServiceContext ctx, string sids)
+        void IPlayerActivityProtocolImpl.uploadEventReward(WebServiceContext ctx, string session, string sids)
         {
+            var user = CheckSession(ctx, session);
             if (ctx.RequestFormat != WSMessageFormat.MultipartFormData)
                 throw new ServiceException(-8, "no file upload.");
             var servers = getServers(sids, ',');

@@ -652,6 +652,10 @@ namespace MiviRen
 
         bool CheckItemsFormation(string items)
         {
+            if (string.IsNullOrEmpty(items))
+            {
+                return true;
+            }
             var parts = items.Split('|');
             for (var i = 0; i < parts.Length; ++i)
             {
@@ -678,6 +682,7 @@ namespace MiviRen
 
         int IPlayerMailProtocolImpl.count(WebServiceContext ctx, string session, int? sid, int? pid, string title)
         {
+            var user = CheckSession(ctx, session);
             return countMails(sid, pid, title);
         }
 
@@ -725,6 +730,7 @@ namespace MiviRen
 
         void IPlayerMailProtocolImpl.get(WebServiceContext ctx, string session, int sid, int? pid, string title)
         {
+            var user = CheckSession(ctx, session);
             if (pid == null && string.IsNullOrEmpty(title))
             {
                 throw new ServiceException(1, "lack of condition");

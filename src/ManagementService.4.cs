@@ -75,6 +75,7 @@ namespace MiviRen
 
         void IPlayerMailProtocolImpl.exportCSV(WebServiceContext ctx, string session, int sid, int? pid, string title, string fn)
         {
+            var user = CheckSession(ctx, session);
             bool b = !pid.HasValue && string.IsNullOrEmpty(title);
             if (b)
             {
@@ -380,7 +381,7 @@ namespace MiviRen
         public void modifyAppSetting(WebServiceContext ctx, string session, int serial, string cname, string ctag, string type, string content, string forUrl)
         {
             UserInfo user = CheckSession(ctx, session, UserType.运维操作, UserType.联运操作);
-            OperationLog(user, "修改配置包", JSON.Serialize(new { serial, cname, ctag, type, content, forUrl, ip = ctx.Request.LocalEndPoint.Address.ToString() }));
+            OperationLog(user, "修改配置包", JSON.Serialize(new { serial, cname, ctag, type, content, forUrl, ip = ctx.Request.RemoteEndPoint.Address.ToString() }));
             if(string.IsNullOrEmpty(cname) && string.IsNullOrEmpty(ctag) && string.IsNullOrEmpty(type))
             {
                 ctx.SendResult(false);
@@ -394,7 +395,7 @@ namespace MiviRen
         public void deleteAppSetting(WebServiceContext ctx, string session, int serial)
         {
             UserInfo user = CheckSession(ctx, session, UserType.运维操作, UserType.联运操作);
-            OperationLog(user, "删除配置包", JSON.Serialize(new { serial, ip = ctx.Request.LocalEndPoint.Address.ToString() }));
+            OperationLog(user, "删除配置包", JSON.Serialize(new { serial, ip = ctx.Request.RemoteEndPoint.Address.ToString() }));
             var sql = "delete from gm_paltform_app where `serial`=@p0;";
             DatabaseMysql.ExecuteSQL(sql, serial);
             ctx.SendResult(true);
@@ -403,7 +404,7 @@ namespace MiviRen
         public void addAppSetting(WebServiceContext ctx, string session, int serial, string cname, string ctag, string type, string content, string forUrl)
         {
             UserInfo user = CheckSession(ctx, session, UserType.运维操作 ,UserType.联运操作);
-            OperationLog(user, "添加配置包", JSON.Serialize(new { serial, cname, ctag, type, content, forUrl, ip = ctx.Request.LocalEndPoint.Address.ToString() }));
+            OperationLog(user, "添加配置包", JSON.Serialize(new { serial, cname, ctag, type, content, forUrl, ip = ctx.Request.RemoteEndPoint.Address.ToString() }));
             var sql = "insert into gm_paltform_app(`serial`,`cname`,`ctag`,`type`,`content`,`forUrl`)values(@p0,@p1,@p2,@p3,@p4,@p5);";
             DatabaseMysql.ExecuteSQL(sql, serial,cname,ctag,type,content,forUrl);
             ctx.SendResult(true);
@@ -511,6 +512,7 @@ namespace MiviRen
 
         int IPlayerOperationProtocolImpl.count(WebServiceContext ctx, string session, int sid, int pid, string startTime, string endTime, string operations)
         {
+            var user = CheckSession(ctx, session);
             int result = countPlayerOp(sid, pid, startTime, endTime, operations);
             return result;
         }
@@ -558,7 +560,12 @@ namespace MiviRen
 
         void IPlayerOperationProtocolImpl.get(WebServiceContext ctx, string session, int sid, int pid, string startTime, string endTime, string operations, bool reverse)
         {
+            var user = CheckSession(ctx, session);
             var result = getPlayerOps(sid, pid, startTime, endTime, operations);
+            if (reverse)
+            {
+                result.Reverse();
+            }
             ctx.SendResult(result);
         }
 

@@ -77,6 +77,7 @@ namespace MiviRen {
         }
         void IPlayerOperationProtocolImpl.exportCSV(WebServiceContext ctx, string session, int sid, int pid, string startTime, string endTime, string operations, string fn)
         {
+            var user = CheckSession(ctx, session);
             List<OperationData> data = getPlayerOps(sid, pid, startTime, endTime, operations);
             SendCSV(ctx, data, fn);
         }
@@ -502,6 +503,7 @@ namespace MiviRen {
             for (int i = 0, length = result.Count; i < length; i++)
             {
                 var list = DatabaseMysql.QueryObjects<AccountData>("select * from t_account where pid=@p0;", result[i].pid);
+                if (list.Count == 0) continue;
                 result[i].account = list[0].account;
                 result[i].lastServer = list[0].lastServer;
                 result[i].platform = list[0].platform;

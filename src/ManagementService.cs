@@ -28,7 +28,7 @@ namespace MiviRen
 				desc,
 				content,
 				tag,
-				ip = ctx.Request.LocalEndPoint.Address.ToString(),
+				ip = ctx.Request.RemoteEndPoint.Address.ToString(),
 			}));
 
 			var result = CheckItemsFormation(content);
@@ -49,7 +49,7 @@ namespace MiviRen
 			var info = CheckSession(ctx, session, UserType.运维操作,UserType.联运操作);
 			OperationLog(info, "删除CDKey礼包", JSON.Serialize(new {
 				serial,
-				ip = ctx.Request.LocalEndPoint.Address.ToString(),
+				ip = ctx.Request.RemoteEndPoint.Address.ToString(),
 			}));
 			string sqlText = "delete from t_cdkey_reward where `serial`=@p0;";
 			DatabaseMysql.ExecuteSQL(sqlText, serial);
@@ -65,7 +65,7 @@ namespace MiviRen
 				desc,
 				content,
 				tag,
-				ip = ctx.Request.LocalEndPoint.Address.ToString(),
+				ip = ctx.Request.RemoteEndPoint.Address.ToString(),
 			}));
 
 			var arg = string.IsNullOrEmpty(name) && string.IsNullOrEmpty(desc) && string.IsNullOrEmpty(content) && !tag.HasValue;
@@ -584,6 +584,7 @@ namespace MiviRen
 
 		void IPlayerActivityProtocolImpl.count(WebServiceContext ctx, string session, int? sid, int? type, int? state)
 		{
+			var info = CheckSession(ctx, session);
 			int num;
 			if(sid != null && sid > 0)
 			{
@@ -635,6 +636,7 @@ namespace MiviRen
 
 		void IPlayerActivityProtocolImpl.get(WebServiceContext ctx, string session, int? sid, int? type, int? state, bool reverse, int start, int count)
 		{
+			var info = CheckSession(ctx, session);
 			List<ActivityInfo> items;
 			if (sid != null && sid > 0)
 			{
@@ -645,7 +647,11 @@ namespace MiviRen
 			{
 				items = get(Servers, type, state, "");
 			}
-			ctx.SendResult(items);
+			if (reverse)
+			{
+				items.Reverse();
+			}
+			ctx.SendResult(items.Skip(start).Take(count).ToList());
 		}
 		void IPlayerActivityProtocolImpl.getActivityAsync(WebServiceContext ctx, string session, string sids, string name, int? type, int? state)
 		{
@@ -895,6 +901,7 @@ namespace MiviRen
 
 		void IPlayerActivityProtocolImpl.add(WebServiceContext ctx, string session, int sid, int type, string name, int sort, int p0, string startTime, string endTime)
 		{
+			var info = CheckSession(ctx, session);
 			DateTime start = DateTime.Parse(startTime);
 			DateTime end = DateTime.Parse(endTime);
 			this.checkActivityTime(start, end);
@@ -902,9 +909,11 @@ namespace MiviRen
 			ServerItem server = getServer(sid);
 			checkNewActivity(server, type, start, end, true);
 			this.addActivityAsync(server, type, name, sort, p0, start, end, file);
+			ctx.SendResult(true);
 		}
 		void IPlayerActivityProtocolImpl.addActivityAsync(WebServiceContext ctx, string session, int sid, int type, string name, int sort, int p0, string startTime, string endTime)
 		{
+			var info = CheckSession(ctx, session);
 			DateTime start = DateTime.Parse(startTime);
 			DateTime end = DateTime.Parse(endTime);
 			this.checkActivityTime(start, end);
@@ -912,10 +921,12 @@ namespace MiviRen
 			ServerItem server = getServer(sid);
 			this.checkNewActivity(server, type, start, end, true);
 			addActivityAsync(server, type, name, sort, p0, start, end, file);
+			ctx.SendResult(true);
 		}
 
 		void IPlayerActivityProtocolImpl.addActivityBatchAsync(WebServiceContext ctx, string session, string sids, int type, string name, int sort, int p0, string startTime, string endTime)
 		{
+			var info = CheckSession(ctx, session);
 			DateTime start = DateTime.Parse(startTime);
 			DateTime end = DateTime.Parse(endTime);
 			this.checkActivityTime(start, end);
@@ -938,6 +949,7 @@ namespace MiviRen
 				this.addActivityAsync(servers[j], type, name, sort, p0, start, end, file);
 				j++;
 			}
+			ctx.SendResult(true);
 		}
 		private void addActivityAsync(ServerItem server, int type, string name, int sort, int p0, DateTime start, DateTime end, string file)
 		{
@@ -959,6 +971,7 @@ namespace MiviRen
 
 		void IPlayerActivityProtocolImpl.modify(WebServiceContext ctx, string session, int type, int sid, int? sort, int? p0, string name, string startTime, string endTime)
 		{
+			var info = CheckSession(ctx, session);
 			ServerItem server = getServer(sid);
 			DateTime start = DateTime.Parse(startTime);
 			DateTime end = DateTime.Parse(endTime);

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace MiviRen
@@ -14,39 +15,58 @@ namespace MiviRen
         /// <summary>
         /// 检查SQL语句类型
         /// 允许:select
-        /// 禁止:insert,update,delete,execute,create,alter,drop,truncate,lock tables
+        /// 禁止:insert,update,delete,execute,create,alter,drop,truncate,lock tables,outfile,dumpfile
+        /// 关键字按整词匹配; 查询另在只读会话中执行(openQueryConnection)
         /// </summary>
         /// <param name="sql"></param>
         /// <returns></returns>
         private bool checkQuerySQL(string sql)
         {
             string sqllower = sql.ToLower();
+            Func<string, bool> has = word => Regex.IsMatch(sqllower, @"\b" + word + @"\b");
 
             // 必须包含select关键字
-            if (!sqllower.Contains("select"))
+            if (!has("select"))
             {
                 return false;
             }
 
             // 修改删除插入限制
-            if (sqllower.Contains("insert") || sqllower.Contains("update") || sqllower.Contains("delete") || sqllower.Contains("execute"))
+            if (has("insert") || has("update") || has("delete") || has("execute"))
             {
                 return false;
             }
 
             // 表操作限制
-            if (sqllower.Contains("create") || sqllower.Contains("alter") || sqllower.Contains("drop") || sqllower.Contains("truncate"))
+            if (has("create") || has("alter") || has("drop") || has("truncate"))
             {
                 return false;
             }
 
             // 表锁定限制
-            if (sqllower.Contains("lock tables"))
+            if (has("lock tables"))
+            {
+                return false;
+            }
+
+            // 写文件限制
+            if (has("outfile") || has("dumpfile"))
             {
                 return false;
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// 查询连接: 每条命令只执行一条语句, 会话只读
+        /// </summary>
+        private static MySqlConnection openQueryConnection(ServerItem server)
+        {
+            var connection = new MySqlConnection(new MySqlConnectionStringBuilder(server.connectionString) { AllowBatch = false }.ConnectionString);
+            connection.Open();
+            new MySqlCommand("SET SESSION TRANSACTION READ ONLY;", connection).ExecuteNonQuery();
+            return connection;
         }
 
         void IRunSQLProtocolImpl.runQuerySQL(WebServiceContext ctx, string session, string sids, string sql)
@@ -83,21 +103,20 @@ namespace MiviRen
 
             resultBuilder.Append("[");
 
-            MySqlConnection connection = new MySqlConnection(server.connectionString);
-            connection.Open();
+            using MySqlConnection connection = openQueryConnection(server);
 
             MySqlCommand command = new MySqlCommand(sql, connection);
             command.CommandType = CommandType.Text;
             command.CommandText = sql;
 
-            MySqlDataReader reader = command.ExecuteReader();
+            using MySqlDataReader reader = command.ExecuteReader();
 
             if (columns == null)
             {
                 columnsBuilder.Append("[");
                 for (int i = 0; i < reader.FieldCount; ++i)
                 {
-                    columnsBuilder.AppendFormat("{{\"id\":\"{0}\",\"header\":\"{0}\",\"width\":70}}", reader.GetName(i));
+                    columnsBuilder.AppendFormat("{{\"id\":{0},\"header\":{0},\"width\":70}}", JSON.Serialize(reader.GetName(i)));
                     if (i + 1 < reader.FieldCount)
                     {
                         columnsBuilder.Append(",");
@@ -112,7 +131,7 @@ namespace MiviRen
                 resultBuilder.Append("{");
                 for (int i = 0; i < reader.FieldCount; ++i)
                 {
-                    resultBuilder.AppendFormat("\"{0}\":\"{1}\"", reader.GetName(i), reader.GetValue(i).ToString());
+                    resultBuilder.AppendFormat("{0}:{1}", JSON.Serialize(reader.GetName(i)), JSON.Serialize(reader.GetValue(i).ToString()));
                     if (i + 1 < reader.FieldCount)
                     {
                         resultBuilder.Append(",");
@@ -152,19 +171,18 @@ namespace MiviRen
 
                 writer.WriteLine(server.name);
 
-                MySqlConnection connection = new MySqlConnection(server.connectionString);
-                connection.Open();
+                using MySqlConnection connection = openQueryConnection(server);
 
                 MySqlCommand command = new MySqlCommand(sql, connection);
                 command.CommandType = CommandType.Text;
                 command.CommandText = sql;
 
-                MySqlDataReader reader = command.ExecuteReader();
+                using MySqlDataReader reader = command.ExecuteReader();
 
                 // header
                 for (int i = 0; i < reader.FieldCount; ++i)
                 {
-                    writer.Write("\"{0}\"", reader.GetName(i));
+                    writer.Write("\"{0}\"", reader.GetName(i).Replace("\"", "\"\""));
                     if (i + 1 < reader.FieldCount)
                     {
                         writer.Write(",");
@@ -177,7 +195,7 @@ namespace MiviRen
                 {
                     for (int i = 0; i < reader.FieldCount; ++i)
                     {
-                        writer.Write("\"{0}\"", reader.GetValue(i).ToString());
+                        writer.Write("\"{0}\"", reader.GetValue(i).ToString().Replace("\"", "\"\""));
                         if (i + 1 < reader.FieldCount)
                         {
                             writer.Write(",");

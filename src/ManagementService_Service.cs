@@ -95,6 +95,7 @@ namespace MiviRen
                 !string.IsNullOrEmpty(clientURL) ||
                 !string.IsNullOrEmpty(connection) ||
                 !string.IsNullOrEmpty(agentPrefix) ||
+                !string.IsNullOrEmpty(showSdk) ||
                 openTime != null)
             {
                 string sql = "update gm_game_server set sid=@p1";
@@ -190,7 +191,7 @@ namespace MiviRen
                     agentPrefix = agentPrefix,
                     clientURL = clientURL,
                     connectionString = connection,
-                    openTime = openTime.ToString("yy-MM-dd HH:mm:ss"),
+                    openTime = openTime.ToString("yyyy-MM-dd HH:mm:ss"),
                     showSdk = showSdk,
                 };
 

@@ -70,31 +70,31 @@ namespace MiviRen
 
                 if (dt.AddDays(1) < now)
                 {
-                    retain.retain2 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(1), dt.AddDays(2));
+                    retain.retain2 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(1), dt.AddDays(2));
                     if (dt.AddDays(2) < now)
                     {
-                        retain.retain3 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(2), dt.AddDays(3));
+                        retain.retain3 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(2), dt.AddDays(3));
                         if (dt.AddDays(3) < now)
                         {
-                            retain.retain4 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(3), dt.AddDays(4));
+                            retain.retain4 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(3), dt.AddDays(4));
                             if (dt.AddDays(4) < now)
                             {
-                                retain.retain5 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(4), dt.AddDays(5));
+                                retain.retain5 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(4), dt.AddDays(5));
                                 if (dt.AddDays(5) < now)
                                 {
-                                    retain.retain6 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(5), dt.AddDays(6));
+                                    retain.retain6 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(5), dt.AddDays(6));
 
                                     if (dt.AddDays(6) < now)
                                     {
-                                        retain.retain7 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(6), dt.AddDays(7));
+                                        retain.retain7 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(6), dt.AddDays(7));
 
                                         if (dt.AddDays(14) < now)
                                         {
-                                            retain.retain15 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(14), dt.AddDays(15));
+                                            retain.retain15 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(14), dt.AddDays(15));
 
                                             if (dt.AddDays(29) < now)
                                             {
-                                                retain.retain30 = ExecuteScalar<int>(server, "select count(t_player.pid) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(29), dt.AddDays(30));
+                                                retain.retain30 = ExecuteScalar<int>(server, "select count(distinct(t_player.pid)) from t_player left join t_remain on(t_player.sid=t_remain.sid and t_player.pid=t_remain.pid) where t_player.pid>0 and t_player.sid=@p0 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2 and t_remain.time>=@p3 and t_remain.time<@p4;", server.sid, dt, dtNext, dt.AddDays(29), dt.AddDays(30));
                                             }
                                         }
                                     }

@@ -29,7 +29,7 @@ namespace MiviRen
         void deleteActivityByTypeAndStateBatch(WebServiceContext ctx, string session, int type, int state, string sids);
         void deleteActivityById(WebServiceContext ctx, string session, int id, int sid);
         void exportCSV(WebServiceContext ctx, string session, string sids, string name, int? type, int? state, string fn);
-        void uploadEventReward(WebServiceContext ctx, string sids);
+        void uploadEventReward(WebServiceContext ctx, string session, string sids);
         void addActivityConfig(WebServiceContext ctx, string session, string tag, int type, string name, int sort, int p0, string time, int delay, int days);
         void modifyActivityConfig(WebServiceContext ctx, string session, int id, string tag, int type, string name, int? sort, int? p0, string time, int? delay, int? days);
         void applyActivityConfigTo(WebServiceContext ctx, string session, int id, string sids, bool throwConflictException);

@@ -142,9 +142,9 @@ public class JobTests
         var start = T(DateTime.Now.AddDays(1));
         var end = T(DateTime.Now.AddDays(3));
         var args = new { session = gm.Ops, sid = 1, type = 1, name = "a1", sort = 1, p0 = 7, startTime = start, endTime = end };
-        Assert.Null(gm.Upload("PlayerActivityProtocol/add", args, "1_七日登陆.csv", SevenLogin)["error"]);
-        Assert.Null(gm.Upload("PlayerActivityProtocol/addActivityAsync", args with { sid = 2, name = "a2" }, "1_七日登陆.csv", SevenLogin)["error"]);
-        Assert.Null(gm.Upload("PlayerActivityProtocol/addActivityBatchAsync", new { session = gm.Ops, sids = "1,2", type = 1, name = "a3", sort = 2, p0 = 0, startTime = T(DateTime.Now.AddDays(10)), endTime = T(DateTime.Now.AddDays(12)) }, "1_七日登陆.csv", SevenLogin)["error"]);
+        Assert.True((bool)gm.Upload("PlayerActivityProtocol/add", args, "1_七日登陆.csv", SevenLogin)["result"]);
+        Assert.True((bool)gm.Upload("PlayerActivityProtocol/addActivityAsync", args with { sid = 2, name = "a2" }, "1_七日登陆.csv", SevenLogin)["result"]);
+        Assert.True((bool)gm.Upload("PlayerActivityProtocol/addActivityBatchAsync", new { session = gm.Ops, sids = "1,2", type = 1, name = "a3", sort = 2, p0 = 0, startTime = T(DateTime.Now.AddDays(10)), endTime = T(DateTime.Now.AddDays(12)) }, "1_七日登陆.csv", SevenLogin)["result"]);
 
         Assert.Equal(new[] { "a1", "a3" }, Rows(Game1, "select name from t_activities order by id").Select(r => r["name"]));
         Assert.Equal(new[] { "a2", "a3" }, Rows(Game2, "select name from t_activities order by id").Select(r => r["name"]));
@@ -164,7 +164,8 @@ public class JobTests
 
         Assert.Equal(2, (int)gm.Result("PlayerActivityProtocol/count", new { session, sid = 1 }));
         Assert.Equal(2, (int)gm.Result("PlayerActivityProtocol/count", new { session, type = 1 }));
-        Assert.Equal(new[] { "r1", "r3" }, gm.Result("PlayerActivityProtocol/get", new { session, state = 0 }).Select(a => (string)a["name"]));
+        Assert.Equal(new[] { "r1", "r3" }, gm.Result("PlayerActivityProtocol/get", new { session, state = 0, start = 0, count = 10 }).Select(a => (string)a["name"]));
+        Assert.Equal(new[] { "r2" }, gm.Result("PlayerActivityProtocol/get", new { session, reverse = true, start = 1, count = 1 }).Select(a => (string)a["name"]));
         Assert.Equal(new[] { "r1", "r3" }, gm.Result("PlayerActivityProtocol/getActivityAsync", new { session, sids = "1,2", name = "r", type = 1 }).Select(a => (string)a["name"]));
         var csv = gm.Download("PlayerActivityProtocol/exportCSV", new { session, sids = "1", fn = "activities.csv" });
         Assert.StartsWith("id,sid,type,name,", csv);
@@ -255,7 +256,7 @@ public class JobTests
     [Fact]
     public void Job11_UploadEventReward()
     {
-        Assert.True((bool)gm.Upload("PlayerActivityProtocol/uploadEventReward", new { sids = "1,2" }, "1_七日登陆.csv", SevenLogin)["result"]);
+        Assert.True((bool)gm.Upload("PlayerActivityProtocol/uploadEventReward", new { session = gm.Ops, sids = "1,2" }, "1_七日登陆.csv", SevenLogin)["result"]);
         foreach (var db in GameDbs)
         {
             Has(Rows(db, "select * from t_event_reward").Single(), new { act = "1", content = GbkText(SevenLogin) });
@@ -304,9 +305,10 @@ public class JobTests
         Assert.Equal(2, (int)gm.Result("PlayerMailProtocol/sendMails", new { session, sid = 1, pids = "101,102,101", title = "Batch", items = "1002;1|1001;2", detail = "d" }));
         Assert.Equal(1, (int)gm.Result("PlayerMailProtocol/sendServerMails", new { session, sids = "1,2", playerLv = 15, title = "Level", items = "1001;1", detail = "d" }));
         Assert.Equal(1, (int)gm.Result("PlayerMailProtocol/sendServerMails", new { session, sids = "2", title = "All", items = "1001;1", detail = "d" }));
+        Assert.Equal(1, (int)gm.Result("PlayerMailProtocol/add", new { session, sid = 2, pid = 201, title = "Plain", items = "", detail = "d" }));
 
         Assert.Equal(2, (int)gm.Result("PlayerMailProtocol/count", new { session, sid = 1, pid = 101 }));
-        Assert.Equal(5, (int)gm.Result("PlayerMailProtocol/count", new { session }));
+        Assert.Equal(6, (int)gm.Result("PlayerMailProtocol/count", new { session }));
         var mails = gm.Result("PlayerMailProtocol/get", new { session, sid = 1, title = "Batch" });
         Assert.Equal(new[] { 101, 102 }, mails.Select(m => (int)m["pid"]));
         Assert.Equal("1002;1|1001;2", (string)mails[0]["items"]);
@@ -422,8 +424,17 @@ public class JobTests
         Assert.StartsWith("sid,pid,level,name,gender,icon,money,exp,energy,gem,recharge,fight,n0,n1,n2,n3,n4,lastActive,vipExpired,fcount,", csv);
         Assert.Contains("1,102,20,\"Bob\",", csv);
         Assert.DoesNotContain("Alice", csv);
-        csv = gm.Download("PlayerQueryProtocol/exportPlayerAccountAsync", new { session, sids = "1", begin = 101, fn = "accounts.csv" });
+        Exec(Game1, "insert into t_player(sid,pid,name,level,lastActive,vipExpired) values(1,103,'Dan',1,'','')");
+        try
+        {
+            csv = gm.Download("PlayerQueryProtocol/exportPlayerAccountAsync", new { session, sids = "1", begin = 101, fn = "accounts.csv" });
+        }
+        finally
+        {
+            Exec(Game1, "delete from t_player where pid=103");
+        }
         Assert.Contains("\"qq:bob\"", csv);
+        Assert.Contains("1,\"Dan\",1,", csv);
         Assert.DoesNotContain("alice", csv);
     }
 
@@ -454,6 +465,8 @@ public class JobTests
         var reply = gm.Result("RunSQLProtocol/runQuerySQL", new { session, sids = "1,2", sql = "select pid,name from t_player order by pid" });
         Assert.Equal("[{\"id\":\"pid\",\"header\":\"pid\",\"width\":70},{\"id\":\"name\",\"header\":\"name\",\"width\":70}]", (string)reply["columns"]);
         Assert.Equal(new[] { "[{\"pid\":\"101\",\"name\":\"Alice\"},{\"pid\":\"102\",\"name\":\"Bob\"}]", "[{\"pid\":\"201\",\"name\":\"Carol\"}]" }, reply["results"].ToObject<string[]>());
+        reply = gm.Result("RunSQLProtocol/runQuerySQL", new { session, sids = "2", sql = "select concat('say \"', name, '\"') as said from t_player" });
+        Assert.Equal("say \"Carol\"", (string)JArray.Parse((string)reply["results"][0])[0]["said"]);
         var csv = gm.Download("RunSQLProtocol/exportQuery", new { session, sids = "2", sql = "select name from t_player", fn = "query.csv" }, true);
         Assert.Equal("S2\r\n\"name\"\r\n\"Carol\"\r\n", csv.TrimStart('\uFEFF').ReplaceLineEndings("\r\n"));
 
@@ -468,7 +481,7 @@ public class JobTests
         Exec(Game1, "delete from t_remain");
         Exec(Game1, "delete from t_player_recharge");
         var (yesterday, today) = (DateTime.Today.AddDays(-1), DateTime.Today);
-        Exec(Game1, "insert into t_remain values(1,102,@p0),(1,102,@p1),(1,101,@p1)", yesterday.AddHours(2), today.AddSeconds(2));
+        Exec(Game1, "insert into t_remain values(1,102,@p0),(1,102,@p1),(1,101,@p1),(1,102,@p2)", yesterday.AddHours(2), today.AddSeconds(2), today.AddSeconds(3));
         Exec(Game1, "insert into t_player_recharge(sid,pid,platform,money,time) values(1,102,1,30,@p0)", yesterday.AddHours(3));
         var args = new { session = gm.Ops, sids = "1", begin = T(yesterday), end = T(today), fn = "retain.csv" };
 

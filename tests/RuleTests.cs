@@ -30,6 +30,14 @@ public class RuleTests
         Fails(-10, "permission denied!", "UserProtocol/users", new { session = gm.Ops });
         Fails(-10, "permission denied!", "PlayerFakeRechargeProtocol/create", new { session = gm.Yw, sid = 1, pid = 101, goodsid = 1, money = 1, diamond = 1 });
         Fails(-1, "用户不存在", "AuthProtocol/login", new { name = "nobody", password = "x" });
+        var args = new { session = "", sid = 1, sids = "1", type = 1, id = 1, pid = 101, name = "x", title = "x", startTime = T(DateTime.Now.AddDays(1)), endTime = T(DateTime.Now.AddDays(2)), fn = "x.csv" };
+        foreach (var method in new[] { "PlayerActivityProtocol/count", "PlayerActivityProtocol/get", "PlayerActivityProtocol/add", "PlayerActivityProtocol/addActivityAsync", "PlayerActivityProtocol/addActivityBatchAsync",
+            "PlayerActivityProtocol/modify", "PlayerActivityProtocol/modifyActivityByTypeAsync", "PlayerActivityProtocol/modifyActivityByIdAsync", "PlayerActivityProtocol/modifyActivityByTypeBatchAsync",
+            "PlayerActivityProtocol/exportCSV", "PlayerActivityProtocol/uploadEventReward", "PlayerMailProtocol/count", "PlayerMailProtocol/get", "PlayerMailProtocol/exportCSV",
+            "PlayerOperationProtocol/count", "PlayerOperationProtocol/get", "PlayerOperationProtocol/exportCSV" })
+        {
+            Fails(-101, "invalid session!", method, args);
+        }
     }
 
     [Fact]
@@ -41,6 +49,11 @@ public class RuleTests
         }
         Fails(2, "permission denied", "RunSQLProtocol/exportQuery", new { session = gm.Ops, sids = "1", sql = "delete from t_player", fn = "x.csv" });
         Assert.Equal("none input", (string)gm.Result("RunSQLProtocol/runSQL", new { session = gm.Ops, sids = "1", sql = "" }));
+        foreach (var sql in new[] { "select 1; replace into t_player_ban(sid,pid,banType) values(1,101,1)", "replace into t_player_ban(sid,pid,banType) select 1,101,1" })
+        {
+            Assert.Equal(-1, (int)gm.Call("RunSQLProtocol/runQuerySQL", new { session = gm.Ops, sids = "1", sql })["error"]);
+        }
+        Assert.Equal(0L, Scalar(Game1, "select count(*) from t_player_ban"));
         Assert.Equal(2L, Scalar(Game1, "select count(*) from t_player"));
     }
 
@@ -97,10 +110,11 @@ public class RuleTests
         {
             Exec(Game1, $"insert into t_operation_log_{time.Substring(0, 4)}{time.Substring(5, 2)}(sid,pid,time,operation) values(1,101,@p0,'login')", time);
         }
-        var args = new { session = gm.Ro, sid = 1, pid = 101, startTime = "\"2026-01-20\"", endTime = "2026-02-10", operations = "" };
+        var args = new { session = gm.Ro, sid = 1, pid = 101, startTime = "\"2026-01-20\"", endTime = "2026-02-10", operations = "", reverse = false };
 
         Assert.Equal(2, (int)gm.Result("PlayerOperationProtocol/count", args));
         Assert.Equal(new[] { "2026-01-25", "2026-02-05" }, gm.Result("PlayerOperationProtocol/get", args).Select(o => ((DateTime)o["time"]).ToString("yyyy-MM-dd")));
+        Assert.Equal(new[] { "2026-02-05", "2026-01-25" }, gm.Result("PlayerOperationProtocol/get", args with { reverse = true }).Select(o => ((DateTime)o["time"]).ToString("yyyy-MM-dd")));
         Assert.Equal(2, (int)gm.Result("PlayerOperationProtocol/count", args with { startTime = "2026-02-10", endTime = "2026-01-20" }));
         Assert.Equal(-1, (int)gm.Call("PlayerOperationProtocol/count", args with { startTime = "2025-12-31" })["error"]);
     }
