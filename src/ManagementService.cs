@@ -31,8 +31,7 @@ namespace MiviRen
 				ip = ctx.Request.RemoteEndPoint.Address.ToString(),
 			}));
 
-			var result = CheckItemsFormation(content);
-			if (!result)
+			if (!CheckItemsFormation(content))
 			{
 				ctx.SendResult(false);
 			}
@@ -68,37 +67,31 @@ namespace MiviRen
 				ip = ctx.Request.RemoteEndPoint.Address.ToString(),
 			}));
 
-			var arg = string.IsNullOrEmpty(name) && string.IsNullOrEmpty(desc) && string.IsNullOrEmpty(content) && !tag.HasValue;
-			if (arg)
+			if (string.IsNullOrEmpty(name) && string.IsNullOrEmpty(desc) && string.IsNullOrEmpty(content) && !tag.HasValue)
 			{
 				ctx.SendResult(false);
 			}
 			else
 			{
 				string sqlText = "update t_cdkey_reward set ";
-				var flag = !string.IsNullOrEmpty(name);
-				if (flag)
+				if (!string.IsNullOrEmpty(name))
 				{
 					sqlText += "`name`=@p1,";
 				}
-				var flag2 = !string.IsNullOrEmpty(desc);
-				if (flag2)
+				if (!string.IsNullOrEmpty(desc))
 				{
 					sqlText += "`desc`=@p2,";
 				}
-				var flag3 = !string.IsNullOrEmpty(content);
-				if (flag3)
+				if (!string.IsNullOrEmpty(content))
 				{
-					var result = CheckItemsFormation(content);
-					if (!result)
+					if (!CheckItemsFormation(content))
 					{
 						ctx.SendResult(false);
 						return;
 					}
 					sqlText += "`content`=@p3,";
 				}
-				var flag4 = tag.HasValue;
-				if (flag4)
+				if (tag.HasValue)
 				{
 					sqlText += "`tag`=@p4";
 				}
@@ -115,17 +108,15 @@ namespace MiviRen
 		void ICDKeyProtocolImpl.queryCDKeyGift(WebServiceContext ctx, string session, int? serial, string name, string desc, string content, int? tag, string start, string end)
 		{
 			var info = CheckSession(ctx, session, UserType.运维操作,UserType.联运操作);
-			DateTime? startTime = default(DateTime?);
-			var flag = !string.IsNullOrEmpty(start);
-			if (flag)
+			DateTime? startTime = null;
+			if (!string.IsNullOrEmpty(start))
 			{
-				startTime = new DateTime?(DateTime.Parse(start));
+				startTime = DateTime.Parse(start);
 			}
-			DateTime? endTime = default(DateTime?);
-			var flag2 = !string.IsNullOrEmpty(end);
-			if (flag2)
+			DateTime? endTime = null;
+			if (!string.IsNullOrEmpty(end))
 			{
-				endTime = new DateTime?(DateTime.Parse(end));
+				endTime = DateTime.Parse(end);
 			}
 			List<CDKeyGiftData> items = this.queryCDKeyGift(serial, name, desc, content, tag, startTime, endTime);
 			ctx.SendResult(items);
@@ -133,41 +124,34 @@ namespace MiviRen
 		private List<CDKeyGiftData> queryCDKeyGift(int? serial, string name, string desc, string content, int? tag, DateTime? start, DateTime? end)
 		{
 			string sqlText = "select * from t_cdkey_reward where `serial`>0";
-			var flag = serial.HasValue;
-			if (flag)
+			if (serial.HasValue)
 			{
 				sqlText += " and `serial`=@p0";
 			}
-			var flag2 = !string.IsNullOrEmpty(name);
-			if (flag2)
+			if (!string.IsNullOrEmpty(name))
 			{
 				name = string.Format("%{0}%", name);
 				sqlText += " and `name` like @p1";
 			}
-			var flag3 = !string.IsNullOrEmpty(desc);
-			if (flag3)
+			if (!string.IsNullOrEmpty(desc))
 			{
 				desc = string.Format("%{0}%", desc);
 				sqlText += " and `desc` like @p2";
 			}
-			var flag4 = !string.IsNullOrEmpty(content);
-			if (flag4)
+			if (!string.IsNullOrEmpty(content))
 			{
 				content = string.Format("%{0}%", content);
 				sqlText += " and `content` like @p3";
 			}
-			var flag5 = tag.HasValue;
-			if (flag5)
+			if (tag.HasValue)
 			{
 				sqlText += " and `tag`=@p4";
 			}
-			var flag6 = start.HasValue;
-			if (flag6)
+			if (start.HasValue)
 			{
 				sqlText += " and `time`>=@p5";
 			}
-			var flag7 = end.HasValue;
-			if (flag7)
+			if (end.HasValue)
 			{
 				sqlText += " and `time`<=@p6";
 			}
@@ -178,17 +162,15 @@ namespace MiviRen
 		void ICDKeyProtocolImpl.exportCDKeyGift(WebServiceContext ctx, string session, int? serial, string name, string desc, string content, int? tag, string start, string end, string fileName)
 		{
 			var info = CheckSession(ctx, session, UserType.运维操作,UserType.联运操作);
-			DateTime? startTime = default(DateTime?);
-			var flag = !string.IsNullOrEmpty(start);
-			if (flag)
+			DateTime? startTime = null;
+			if (!string.IsNullOrEmpty(start))
 			{
-				startTime = new DateTime?(DateTime.Parse(start));
+				startTime = DateTime.Parse(start);
 			}
-			DateTime? endTime = default(DateTime?);
-			var flag2 = !string.IsNullOrEmpty(end);
-			if (flag2)
+			DateTime? endTime = null;
+			if (!string.IsNullOrEmpty(end))
 			{
-				endTime = new DateTime?(DateTime.Parse(end));
+				endTime = DateTime.Parse(end);
 			}
 			List<CDKeyGiftData> list = this.queryCDKeyGift(serial, name, desc, content, tag, startTime, endTime);
 			SendCSV<CDKeyGiftData>(ctx, list, fileName);
@@ -201,8 +183,7 @@ namespace MiviRen
 			int serial;
 			var v = codes[0];//用于判断csv文件是否有头部注释，只用看第一组数据中的第二个数值是否合法
 
-			var arg = !int.TryParse(v[1], out serial);
-			if (arg)
+			if (!int.TryParse(v[1], out serial))
 			{
 				codes.RemoveAt(0);
 			}
@@ -213,21 +194,19 @@ namespace MiviRen
 		private void addCDKey(List<string[]> codes, ushort step = 500, SetProgressDelegate d = null)
 		{
 			int iCount = codes.Count;
-			bool flag = iCount != 0;
-			if (flag)
+			if (iCount != 0)
 			{
-				int num = 0;
+				int inserted = 0;
 				string format = "insert into t_cd_key(`code`,`type`,`serial`) values";
 				StringBuilder sb = new StringBuilder();
 				List<object> parameters = new List<object>();
 				using (MySqlConnection conn = new MySqlConnection(DatabaseMysql.ConnectionString))
 				{
 					conn.Open();
-					int num2;
 					do
 					{
-						List<string[]> cds = codes.Skip(num).Take(step).ToList<string[]>();
-						num += cds.Count<string[]>();
+						List<string[]> cds = codes.Skip(inserted).Take(step).ToList();
+						inserted += cds.Count;
 						foreach (string[] lcd in cds)
 						{
 							int index = parameters.Count;
@@ -240,13 +219,12 @@ namespace MiviRen
 						DatabaseMysql.ExecuteSQL(conn,format + sb.ToString(),parameters.ToArray());
 						if (d != null)
 						{
-							d(num);
+							d(inserted);
 						}
 						sb.Clear();
 						parameters.Clear();
-						num2 = num;
 					}
-					while (num2 < iCount);
+					while (inserted < iCount);
 				}
 			}
 		}
@@ -254,18 +232,15 @@ namespace MiviRen
 		private List<CDKeyData> queryCDKey(int? serial, int? type, string code)
 		{
 			string sqlText = "select * from t_cd_key where `serial`>0";
-			var flag = serial.HasValue;
-			if (flag)
+			if (serial.HasValue)
 			{
 				sqlText += " and `serial`=@p0";
 			}
-			var flag2 = type.HasValue;
-			if (flag2)
+			if (type.HasValue)
 			{
 				sqlText += " and type=@p1";
 			}
-			var flag3 = !string.IsNullOrEmpty(code);
-			if (flag3)
+			if (!string.IsNullOrEmpty(code))
 			{
 				sqlText += " and code=@p2";
 			}
@@ -276,23 +251,17 @@ namespace MiviRen
 		void ICDKeyProtocolImpl.deleteCDKey(WebServiceContext ctx, string session, int? serial, int? type, string code)
 		{
 			var info = CheckSession(ctx, session, UserType.运维操作,UserType.联运操作);
-			code = code.Trim(new char[]
-			{
-				'"'
-			});
+			code = code.Trim('"');
 			string sqlText = "delete from t_cd_key where `serial`>0";
-			bool flag = serial.HasValue;
-			if (flag)
+			if (serial.HasValue)
 			{
 				sqlText += " and `serial`=@p0";
 			}
-			bool flag2 = type.HasValue;
-			if (flag2)
+			if (type.HasValue)
 			{
 				sqlText += " and `type`=@p1";
 			}
-			bool flag3 = !string.IsNullOrEmpty(code);
-			if (flag3)
+			if (!string.IsNullOrEmpty(code))
 			{
 				sqlText += " and `code`=@p2";
 			}
@@ -305,17 +274,14 @@ namespace MiviRen
 		{
 			var info = CheckSession(ctx, session, UserType.运维操作, UserType.联运操作);
 			List<CDKeyData> list = new List<CDKeyData>();
-			bool flag = string.IsNullOrEmpty(code);
-			if (flag)
+			if (string.IsNullOrEmpty(code))
 			{
 				string sqlText = "select `serial`,`type`,count(code) as `count` from t_cd_key where `serial`>0";
-				bool flag2 = serial.HasValue;
-				if (flag2)
+				if (serial.HasValue)
 				{
 					sqlText += " and `serial`=@p0";
 				}
-				bool flag3 = type.HasValue;
-				if (flag3)
+				if (type.HasValue)
 				{
 					sqlText += " and `type`=@p1";
 				}
@@ -325,25 +291,18 @@ namespace MiviRen
 			}
 			else
 			{
-				string sqlText2 = "select * from t_cd_key where `code`=@p2";
-				bool flag4 = serial.HasValue;
-				if (flag4)
+				string sqlText = "select * from t_cd_key where `code`=@p2";
+				if (serial.HasValue)
 				{
-					sqlText2 += " and `serial`=@p0";
+					sqlText += " and `serial`=@p0";
 				}
-				bool flag5 = type.HasValue;
-				if (flag5)
+				if (type.HasValue)
 				{
-					sqlText2 += " and `type`=@p1";
+					sqlText += " and `type`=@p1";
 				}
-				sqlText2 += ";";
-				List<CDKeyData> result2 = DatabaseMysql.QueryObjects<CDKeyData>(sqlText2, new object[]
-				{
-					serial,
-					type,
-					code
-				});
-				list.AddRange(result2);
+				sqlText += ";";
+				List<CDKeyData> result = DatabaseMysql.QueryObjects<CDKeyData>(sqlText, serial, type, code);
+				list.AddRange(result);
 			}
 			ctx.SendResult(list);
 		}
@@ -385,13 +344,11 @@ namespace MiviRen
 
 		private static T ExecuteScalar<T>(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			T result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				object obj = DatabaseMysql.ExecuteScalarUseConn(server.connectionString, sqlText, parameters);
-				bool flag2 = obj == DBNull.Value;
-				if (flag2)
+				if (obj == DBNull.Value)
 				{
 					result = default(T);
 				}
@@ -403,8 +360,7 @@ namespace MiviRen
 			else
 			{
 				object obj = DatabaseMysql.ExecuteScalar(sqlText, parameters);
-				bool flag3 = obj == DBNull.Value;
-				if (flag3)
+				if (obj == DBNull.Value)
 				{
 					result = default(T);
 				}
@@ -417,44 +373,38 @@ namespace MiviRen
 		}
 		private static async Task<T> ExecuteScalarAsync<T>(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
-			T result2;
-			if (flag)
+			T result;
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				object obj = await DatabaseMysql.ExecuteScalarUseConnAsync(server.connectionString, sqlText, parameters);
-				object result = obj;
-				obj = null;
-				if (result == DBNull.Value)
+				if (obj == DBNull.Value)
 				{
-					result2 = default(T);
+					result = default(T);
 				}
 				else
 				{
-					result2 = (T)Convert.ChangeType(result, typeof(T));
+					result = (T)Convert.ChangeType(obj, typeof(T));
 				}
 			}
 			else
 			{
-				object obj2 = await DatabaseMysql.ExecuteScalarAsync(sqlText, parameters);
-				object result = obj2;
-				obj2 = null;
-				if (result == DBNull.Value)
+				object obj = await DatabaseMysql.ExecuteScalarAsync(sqlText, parameters);
+				if (obj == DBNull.Value)
 				{
-					result2 = default(T);
+					result = default(T);
 				}
 				else
 				{
-					result2 = (T)Convert.ChangeType(result, typeof(T));
+					result = (T)Convert.ChangeType(obj, typeof(T));
 				}
 			}
-			return result2;
+			return result;
 		}
 
 		private static List<T> QueryObjects<T>(ServerItem server, string sqlText, params object[] parameters) where T : new()
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			List<T> result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				result = DatabaseMysql.QueryObjectsUseConn<T>(server.connectionString, sqlText, parameters);
 			}
@@ -466,9 +416,8 @@ namespace MiviRen
 		}
 		private static async Task<List<T>> QueryObjectsAsync<T>(ServerItem server, string sqlText, params object[] parameters) where T : new()
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			List<T> result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				result = await DatabaseMysql.QueryObjectsUseConnAsync<T>(server.connectionString, sqlText, parameters);
 			}
@@ -481,8 +430,7 @@ namespace MiviRen
 
 		private static void ExecuteSQL(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				DatabaseMysql.ExecuteSQLUseConn(server.connectionString, sqlText, parameters);
 			}
@@ -493,8 +441,7 @@ namespace MiviRen
 		}
 		private static async Task ExecuteSQLAsync(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				await DatabaseMysql.ExecuteSQLUseConnAsync(server.connectionString, sqlText, parameters);
 			}
@@ -506,9 +453,8 @@ namespace MiviRen
 
 		private static List<T> QueryValues<T>(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			List<T> result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				result = DatabaseMysql.QueryValuesUseConn<T>(server.connectionString, sqlText, parameters);
 			}
@@ -520,9 +466,8 @@ namespace MiviRen
 		}
 		private static async Task<List<T>> QueryValuesAsync<T>(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			List<T> result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				result = await DatabaseMysql.QueryValuesUseConnAsync<T>(server.connectionString, sqlText, parameters);
 			}
@@ -535,9 +480,8 @@ namespace MiviRen
 
 		private static int ExecuteNonQuery(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			int result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				result = DatabaseMysql.ExecuteNonQueryUseConn(server.connectionString, sqlText, parameters);
 			}
@@ -549,9 +493,8 @@ namespace MiviRen
 		}
 		private static Task<int> ExecuteNonQueryAsync(ServerItem server, string sqlText, params object[] parameters)
 		{
-			bool flag = !string.IsNullOrEmpty(server.connectionString);
 			Task<int> result;
-			if (flag)
+			if (!string.IsNullOrEmpty(server.connectionString))
 			{
 				result = DatabaseMysql.ExecuteNonQueryUseConnAsync(server.connectionString, sqlText, parameters);
 			}
@@ -563,45 +506,42 @@ namespace MiviRen
 		}
 		private string GetCondition(int? sid, int? type, int? state)
 		{
-			string text = "WHERE id>=0";
-			bool flag = sid.HasValue;
-			if (flag)
+			string condition = "WHERE id>=0";
+			if (sid.HasValue)
 			{
-				text = text + " AND sid=" + sid.Value.ToString();
+				condition = condition + " AND sid=" + sid.Value.ToString();
 			}
-			bool flag2 = type.HasValue;
-			if (flag2)
+			if (type.HasValue)
 			{
-				text = text + " AND type=" + type.Value.ToString();
+				condition = condition + " AND type=" + type.Value.ToString();
 			}
-			bool flag3 = state.HasValue;
-			if (flag3)
+			if (state.HasValue)
 			{
-				text = text + " AND state=" + state.Value.ToString();
+				condition = condition + " AND state=" + state.Value.ToString();
 			}
-			return text;
+			return condition;
 		}
 
 		void IPlayerActivityProtocolImpl.count(WebServiceContext ctx, string session, int? sid, int? type, int? state)
 		{
 			var info = CheckSession(ctx, session);
-			int num;
+			int total;
 			if(sid != null && sid > 0)
 			{
 				var server = getServer(sid.Value);
-				num = count(server, type, state);
+				total = count(server, type, state);
 			}
 			else
 			{
-				num = count(Servers, type, state);
+				total = count(Servers, type, state);
 			}
-			ctx.SendResult(num);
+			ctx.SendResult(total);
 		}
 		private int countAsync(ServerItem server, int? type, int? state)
 		{
 			string condition = GetCondition(server.sid, type, state);
 			string sqlText = string.Format("SELECT count(*) FROM t_activities {0};", condition);
-			return ExecuteScalar<int>(server, sqlText, new object[0]);
+			return ExecuteScalar<int>(server, sqlText);
 		}
 		private int countAsync(List<ServerItem> servers, int? type, int? state)
 		{
@@ -619,7 +559,7 @@ namespace MiviRen
 		{
 			string condition = GetCondition(server.sid, type, state);
 			string sqlText = string.Format("SELECT count(*) FROM t_activities {0};", condition);
-			return ExecuteScalar<int>(server, sqlText, new object[0]);
+			return ExecuteScalar<int>(server, sqlText);
 		}
 		private int count(List<ServerItem> servers, int? type, int? state)
 		{
@@ -656,40 +596,28 @@ namespace MiviRen
 		void IPlayerActivityProtocolImpl.getActivityAsync(WebServiceContext ctx, string session, string sids, string name, int? type, int? state)
 		{
             var info = CheckSession(ctx, session);
-			List<ServerItem> servers = getServers(sids, new char[]
-			{
-				','
-			});
+			List<ServerItem> servers = getServers(sids, ',');
 			List<ActivityInfo> items = getAsync(servers, type, state, name);
 			ctx.SendResult(items);
 		}
 		private List<ActivityInfo> getAsync(ServerItem server, int? type, int? state, string name)
 		{
 			string sqlText = "SELECT * FROM t_activities where `sid`=@p0";
-			bool flag = type.HasValue;
-			if (flag)
+			if (type.HasValue)
 			{
 				sqlText += " and `type`=@p1";
 			}
-			bool flag2 = state.HasValue;
-			if (flag2)
+			if (state.HasValue)
 			{
 				sqlText += " and `state`=@p2";
 			}
-			bool flag3 = !string.IsNullOrEmpty(name);
-			if (flag3)
+			if (!string.IsNullOrEmpty(name))
 			{
 				name = string.Format("%{0}%", name);
 				sqlText += " and `name` like @p3";
 			}
 			sqlText += ";";
-			return QueryObjects<ActivityInfo>(server, sqlText, new object[]
-			{
-				server.sid,
-				type,
-				state,
-				name
-			});
+			return QueryObjects<ActivityInfo>(server, sqlText, server.sid, type, state, name);
 		}
 
 		private List<ActivityInfo> getAsync(List<ServerItem> servers, int? type, int? state, string name)
@@ -698,38 +626,29 @@ namespace MiviRen
 			int count = servers.Count;
             for (int i = 0; i < count; i++)
             {
-                List<ActivityInfo> list2 = getAsync(servers[i], type, state, name);
-                list.AddRange(list2);
+                List<ActivityInfo> items = getAsync(servers[i], type, state, name);
+                list.AddRange(items);
             }
             return list;
 		}
 		private List<ActivityInfo> get(ServerItem server, int? type, int? state, string name)
 		{
 			string sqlText = "SELECT * FROM t_activities where `sid`=@p0";
-			bool flag = type.HasValue;
-			if (flag)
+			if (type.HasValue)
 			{
 				sqlText += " and `type`=@p1";
 			}
-			bool flag2 = state.HasValue;
-			if (flag2)
+			if (state.HasValue)
 			{
 				sqlText += " and `state`=@p2";
 			}
-			bool flag3 = !string.IsNullOrEmpty(name);
-			if (flag3)
+			if (!string.IsNullOrEmpty(name))
 			{
 				name = string.Format("%{0}%", name);
 				sqlText += " and `name` like @p3";
 			}
 			sqlText += ";";
-			return QueryObjects<ActivityInfo>(server, sqlText, new object[]
-			{
-				server.sid,
-				type,
-				state,
-				name
-			});
+			return QueryObjects<ActivityInfo>(server, sqlText, server.sid, type, state, name);
 		}
 		private List<ActivityInfo> get(List<ServerItem> servers, int? type, int? state, string name)
 		{
@@ -737,99 +656,57 @@ namespace MiviRen
 			int count = servers.Count;
 			for (int i = 0; i < count; i++)
 			{
-				List<ActivityInfo> list2 = get(servers[i], type, state, name);
-				list.AddRange(list2);
+				List<ActivityInfo> items = get(servers[i], type, state, name);
+				list.AddRange(items);
 			}
 			return list;
 		}
 
 		private void checkActivityTime(DateTime start, DateTime end)
 		{
-			bool flag = end <= start;
-			if (flag)
+			if (end <= start)
 			{
-				Log.Error("invalid time:start:{0},end:{1}", new object[]
-				{
-					start,
-					end
-				});
+				Log.Error("invalid time:start:{0},end:{1}", start, end);
 				throw new ServiceException(200, "invalid time");
 			}
-			bool flag2 = end <= DateTime.Now;
-			if (flag2)
+			if (end <= DateTime.Now)
 			{
-				Log.Error("no longer effective activity:end:{0},now:{1}", new object[]
-				{
-					end,
-					DateTime.Now
-				});
+				Log.Error("no longer effective activity:end:{0},now:{1}", end, DateTime.Now);
 				throw new ServiceException(200, "no longer effective activity");
 			}
 		}
 		private bool checkNewActivity(ServerItem server, int type, DateTime start, DateTime end, bool throwConflictException = true)
 		{
-			bool flag = false;
+			bool conflict = false;
 			string sqlText = "select * from t_activities where sid=@p0 and type=@p1 and start<=@p2 and end>=@p3;";
-			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, new object[]
+			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, server.sid, type, end, start);
+			if (list.Count != 0)
 			{
-				server.sid,
-				type,
-				end,
-				start
-			});
-			bool flag2 = list.Count != 0;
-			if (flag2)
-			{
-				flag = true;
-				Log.Error("activity conflict:sid:{0},type:{1},start:{2},exist:{3}", new object[]
-				{
-					server.sid,
-					type,
-					start,
-					list[0].id
-				});
-				bool flag3 = throwConflictException;
-				if (flag3)
+				conflict = true;
+				Log.Error("activity conflict:sid:{0},type:{1},start:{2},exist:{3}", server.sid, type, start, list[0].id);
+				if (throwConflictException)
 				{
 					throw new ServiceException(201, "activity conflict");
 				}
 			}
-			return flag;
+			return conflict;
 		}
 		private void checkNewActivityAsync(ServerItem server, int type, DateTime start, DateTime end)
 		{
 			string sqlText = "select * from t_activities where sid=@p0 and type=@p1 and start<=@p2 and end>=@p3;";
-			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, new object[]
+			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, server.sid, type, end, start);
+			if (list.Count != 0)
 			{
-				server.sid,
-				type,
-				end,
-				start
-			});
-			bool flag = list.Count != 0;
-			if (flag)
-			{
-				Log.Error("activity conflict:sid:{0},type:{1},start:{2},exist:{3}", new object[]
-				{
-					server.sid,
-					type,
-					start,
-					list[0].id
-				});
+				Log.Error("activity conflict:sid:{0},type:{1},start:{2},exist:{3}", server.sid, type, start, list[0].id);
 				throw new ServiceException(201, "activity conflict");
 			}
 		}
 		private ActivityInfo queryFirstStartedOrWillStartActivityInfoByType(ServerItem server, int type, DateTime start, DateTime end)
 		{
 			string sqlText = "select * from t_activities where sid=@p0 and `type`=@p1 and (state=0 or state=1) order by `start` asc;";
-			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, new object[]
-			{
-				server.sid,
-				type
-			});
-			bool flag = list.Count == 0;
+			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, server.sid, type);
 			ActivityInfo result;
-			if (flag)
+			if (list.Count == 0)
 			{
 				result = null;
 			}
@@ -842,14 +719,9 @@ namespace MiviRen
 		private ActivityInfo queryFirstStartedOrWillStartActivityInfoByTypeAsync(ServerItem server, int type, DateTime start, DateTime end)
 		{
 			string sqlText = "select * from t_activities where sid=@p0 and `type`=@p1 and (state=0 or state=1) order by `start` asc;";
-			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, new object[]
-			{
-				server.sid,
-				type
-			});
-			bool flag = list.Count == 0;
+			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, server.sid, type);
 			ActivityInfo result;
-			if (flag)
+			if (list.Count == 0)
 			{
 				result = null;
 			}
@@ -863,13 +735,9 @@ namespace MiviRen
 		private ActivityInfo queryActivityInfoById(ServerItem server, int id)
 		{
 			string sqlText = "select * from t_activities where id=@p0;";
-			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, new object[]
-			{
-				id
-			});
-			bool flag = list.Count == 0;
+			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, id);
 			ActivityInfo result;
-			if (flag)
+			if (list.Count == 0)
 			{
 				result = null;
 			}
@@ -882,13 +750,9 @@ namespace MiviRen
 		private ActivityInfo queryActivityInfoByIdAsync(ServerItem server, int id)
 		{
 			string sqlText = "select * from t_activities where id=@p0;";
-			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, new object[]
-			{
-				id
-			});
-			bool flag = list.Count == 0;
+			List<ActivityInfo> list = QueryObjects<ActivityInfo>(server, sqlText, id);
 			ActivityInfo result;
-			if (flag)
+			if (list.Count == 0)
 			{
 				result = null;
 			}
@@ -931,10 +795,7 @@ namespace MiviRen
 			DateTime end = DateTime.Parse(endTime);
 			this.checkActivityTime(start, end);
 			string file = this.parseEventData(ctx, type);
-			List<ServerItem> servers = this.getServers(sids, new char[]
-			{
-				','
-			});
+			List<ServerItem> servers = this.getServers(sids, ',');
 			int i = 0;
 			int count = servers.Count;
 			while (i < count)
@@ -954,19 +815,7 @@ namespace MiviRen
 		private void addActivityAsync(ServerItem server, int type, string name, int sort, int p0, DateTime start, DateTime end, string file)
 		{
 			string sqlText = "insert into t_activities(`sid`,`type`,`name`,`sort`,`p0`,`start`,`end`,`state`,`content`,`modify`) values(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8,@p9);";
-			ExecuteSQL(server, sqlText, new object[]
-			{
-				server.sid,
-				type,
-				name,
-				sort,
-				p0,
-				start,
-				end,
-				0,
-				file,
-				1
-			});
+			ExecuteSQL(server, sqlText, server.sid, type, name, sort, p0, start, end, 0, file, 1);
 		}
 
 		void IPlayerActivityProtocolImpl.modify(WebServiceContext ctx, string session, int type, int sid, int? sort, int? p0, string name, string startTime, string endTime)
@@ -977,20 +826,18 @@ namespace MiviRen
 			DateTime end = DateTime.Parse(endTime);
 			this.checkActivityTime(start, end);
 			string file = null;
-			bool flag = ctx.RequestFormat == WSMessageFormat.MultipartFormData;
-			if (flag)
+			if (ctx.RequestFormat == WSMessageFormat.MultipartFormData)
 			{
 				file = this.parseEventData(ctx, type);
 			}
-			ActivityInfo info2 = this.queryFirstStartedOrWillStartActivityInfoByType(server, type, start, end);
-			bool flag2 = info2 == null;
-			if (flag2)
+			ActivityInfo item = this.queryFirstStartedOrWillStartActivityInfoByType(server, type, start, end);
+			if (item == null)
 			{
 				ctx.SendResult(false);
 			}
 			else
 			{
-				this.modifyActivity(server, info2, sort, p0, name, start, end, file);
+				this.modifyActivity(server, item, sort, p0, name, start, end, file);
 				ctx.SendResult(true);
 			}
 		}
