@@ -35,27 +35,27 @@ namespace MiviRen
                 //七日登陆
                 case ActivityType.SevenLogin:
                     {
-                        var tbToken = CSVReader.LoadAsObjects<table_七日登陆>(rowsData);
-                        var result = GameTables.ParseTHuoSevenLgTbl(tbToken);
-                        return GameTables.CheckTHuoSevenLgTbl(tbToken);
+                        var tbl = CSVReader.LoadAsObjects<table_七日登陆>(rowsData);
+                        GameTables.ParseTHuoSevenLgTbl(tbl);
+                        return GameTables.CheckTHuoSevenLgTbl(tbl);
                     }
 
 
                 //转盘
                 case ActivityType.ZhuanPan:
                     {
-                        var tbToken = CSVReader.LoadAsObjects<table_转盘活动>(rowsData);
-                        var RET = GameTables.ParseTHuoZhuanPanTbl(tbToken);
-                        return GameTables.CheckTHuoZhuanPanTbl(tbToken);
+                        var tbl = CSVReader.LoadAsObjects<table_转盘活动>(rowsData);
+                        GameTables.ParseTHuoZhuanPanTbl(tbl);
+                        return GameTables.CheckTHuoZhuanPanTbl(tbl);
                     }
 
 
                 //战场
                 case ActivityType.ActivityBattle:
                     {
-                        var tbToken = CSVReader.LoadAsObjects<table_活动战斗>(rowsData);
-                        var RET = GameTables.ParseTHuoZhandouTbl(tbToken);
-                        return GameTables.CheckTHuoZhandouTbl(tbToken);
+                        var tbl = CSVReader.LoadAsObjects<table_活动战斗>(rowsData);
+                        GameTables.ParseTHuoZhandouTbl(tbl);
+                        return GameTables.CheckTHuoZhandouTbl(tbl);
                     }
 
 
@@ -64,9 +64,9 @@ namespace MiviRen
 
                 case ActivityType.SumRecharge:
                     {
-                        var tbToken = CSVReader.LoadAsObjects<table_累计充值活动>(rowsData);
-                        var result = GameTables.ParseTHuoRechargeSumTbl(tbToken);
-                        return GameTables.CheckTHuoRechargeSumTbl(tbToken);
+                        var tbl = CSVReader.LoadAsObjects<table_累计充值活动>(rowsData);
+                        GameTables.ParseTHuoRechargeSumTbl(tbl);
+                        return GameTables.CheckTHuoRechargeSumTbl(tbl);
                     }
 
 
@@ -74,10 +74,10 @@ namespace MiviRen
                 //钻石消费
                 case ActivityType.DiamondSpend:
                     {
-                        var tbToken = CSVReader.LoadAsObjects<table_钻石消费>(rowsData);
-                        var RET = GameTables.ParseTDiamondConTbl(tbToken);
+                        var tbl = CSVReader.LoadAsObjects<table_钻石消费>(rowsData);
+                        var parsed = GameTables.ParseTDiamondConTbl(tbl);
 
-                        return GameTables.CheckTDiamondConTbl(RET);
+                        return GameTables.CheckTDiamondConTbl(parsed);
                     }
 
 
@@ -86,9 +86,9 @@ namespace MiviRen
                     {
 
                         //闪光精灵
-                        var tbToken = CSVReader.LoadAsObjects<table_闪光精灵>(rowsData);
-                        var RET = GameTables.ParseTFlashElfTbl(tbToken);
-                        return GameTables.CheckTFlashElfTbl(RET);
+                        var tbl = CSVReader.LoadAsObjects<table_闪光精灵>(rowsData);
+                        var parsed = GameTables.ParseTFlashElfTbl(tbl);
+                        return GameTables.CheckTFlashElfTbl(parsed);
                     }
 
 
@@ -97,50 +97,50 @@ namespace MiviRen
 
 
                         //超值优惠礼包
-                        var tbToken = CSVReader.LoadAsObjects<table_超值优惠礼包>(rowsData);
-                        var RET = GameTables.ParseTPremiumPacksTbl(tbToken);
-                        return GameTables.CheckTPremiumPacksTbl(RET);
+                        var tbl = CSVReader.LoadAsObjects<table_超值优惠礼包>(rowsData);
+                        var parsed = GameTables.ParseTPremiumPacksTbl(tbl);
+                        return GameTables.CheckTPremiumPacksTbl(parsed);
                     }
 
                 case ActivityType.SuperElf:
                     {
                         //超级精灵
-                        var tbToken = CSVReader.LoadAsObjects<table_超级精灵>(rowsData);
-                        var RET = GameTables.ParseTHuoSuperElfTbl(tbToken);
-                        return GameTables.CheckTHuoSuperElfTbl(RET);
+                        var tbl = CSVReader.LoadAsObjects<table_超级精灵>(rowsData);
+                        var parsed = GameTables.ParseTHuoSuperElfTbl(tbl);
+                        return GameTables.CheckTHuoSuperElfTbl(parsed);
                     }
 
                 case ActivityType.RechargeElf:
                     {
                         //累计充值精灵类型 
-                        var tbToken = CSVReader.LoadAsObjects<table_累冲精灵>(rowsData);
-                        var RET = GameTables.ParseTRechargeElfinTbl(tbToken);
-                        return GameTables.CheckTRechargeElfinTbl(RET);
+                        var tbl = CSVReader.LoadAsObjects<table_累冲精灵>(rowsData);
+                        var parsed = GameTables.ParseTRechargeElfinTbl(tbl);
+                        return GameTables.CheckTRechargeElfinTbl(parsed);
                     }
 
                 case ActivityType.AppointmentGift:
                     {
 
                         //预约礼包
-                        var tbToken = CSVReader.LoadAsObjects<table_预约礼包>(rowsData);
-                        var RET = GameTables.ParseTAppointmentGiftTbl(tbToken);
-                        return GameTables.CheckTAppointmentGiftTbl(RET);
+                        var tbl = CSVReader.LoadAsObjects<table_预约礼包>(rowsData);
+                        var parsed = GameTables.ParseTAppointmentGiftTbl(tbl);
+                        return GameTables.CheckTAppointmentGiftTbl(parsed);
                     }
 
                 case ActivityType.Timing:
                     {
                         //每日送礼
-                        var tbToken = CSVReader.LoadAsObjects<table_每日送礼>(rowsData);
-                        var result = GameTables.ParseTDailyGiftsTbl(tbToken);
-                        return GameTables.CheckTDailyGiftsTbl(tbToken);
+                        var tbl = CSVReader.LoadAsObjects<table_每日送礼>(rowsData);
+                        GameTables.ParseTDailyGiftsTbl(tbl);
+                        return GameTables.CheckTDailyGiftsTbl(tbl);
                     }
 
                 case ActivityType.ChristmasEve:
                     {
                         //圣诞精灵
-                        var tbToken = CSVReader.LoadAsObjects<table_元旦精灵>(rowsData);
-                        var RET = GameTables.ParseTChristmasEveTbl(tbToken);
-                        return GameTables.CheckTChristmasEveTbl(RET);
+                        var tbl = CSVReader.LoadAsObjects<table_元旦精灵>(rowsData);
+                        var parsed = GameTables.ParseTChristmasEveTbl(tbl);
+                        return GameTables.CheckTChristmasEveTbl(parsed);
                     }
 
                 
@@ -156,17 +156,17 @@ namespace MiviRen
             if (type == ActivityType.OneYuanRecharge)
             {
                 //一元充值
-                var tbToken = CSVReader.LoadAsObjects<table_一元礼包>(rowsData);
-                var RET = GameTables.ParseTHuoOneRMBTbl(tbToken);
-                return GameTables.CheckTHuoOneRMBTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_一元礼包>(rowsData);
+                var parsed = GameTables.ParseTHuoOneRMBTbl(tbl);
+                return GameTables.CheckTHuoOneRMBTbl(parsed);
             }
             else if (type == ActivityType.FirstRecharge)
             {
                 //首充礼包类型
 
-                var tbToken = CSVReader.LoadAsObjects<table_首充礼包>(rowsData);
-                var RET = GameTables.ParseTHuoRechargeFirstTbl(tbToken);
-                return GameTables.CheckTHuoRechargeFirstTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_首充礼包>(rowsData);
+                var parsed = GameTables.ParseTHuoRechargeFirstTbl(tbl);
+                return GameTables.CheckTHuoRechargeFirstTbl(parsed);
             }
 
             else if (type == ActivityType.MonthCard)
@@ -185,9 +185,9 @@ namespace MiviRen
             else if (type == ActivityType.DailyVipGift)
             {
                 //VIP每日礼包
-                var tbToken = CSVReader.LoadAsObjects<table_VIP每日礼包>(rowsData);
-                var result = GameTables.ParseTHuoVipfuliTbl(tbToken);
-                return GameTables.CheckTHuoVipfuliTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_VIP每日礼包>(rowsData);
+                GameTables.ParseTHuoVipfuliTbl(tbl);
+                return GameTables.CheckTHuoVipfuliTbl(tbl);
             }
 
 
@@ -195,9 +195,9 @@ namespace MiviRen
             {
 
                 //成长计划
-                var tbToken = CSVReader.LoadAsObjects<table_成长计划>(rowsData);
-                var RET = GameTables.ParseTHuoChengZhangTbl(tbToken);
-                return GameTables.CheckTHuoChengZhangTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_成长计划>(rowsData);
+                GameTables.ParseTHuoChengZhangTbl(tbl);
+                return GameTables.CheckTHuoChengZhangTbl(tbl);
             }
 
            
@@ -205,34 +205,34 @@ namespace MiviRen
             else if (type == ActivityType.ShenShouJiangLin)
             {
                 //神兽降临
-                var tbToken = CSVReader.LoadAsObjects<table_神兽降临>(rowsData);
-                var RET = GameTables.ParseTHuoRedElfTbl(tbToken);
-                return GameTables.CheckTHuoRedElfTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_神兽降临>(rowsData);
+                var parsed = GameTables.ParseTHuoRedElfTbl(tbl);
+                return GameTables.CheckTHuoRedElfTbl(parsed);
             }
 
             else if (type == ActivityType.DailyDiamondSpend)
             {
 
                 //每日消费
-                var tbToken = CSVReader.LoadAsObjects<table_每日消费>(rowsData);
-                var result = GameTables.ParseTDailyConTbl(tbToken);
-                return GameTables.CheckTDailyConTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_每日消费>(rowsData);
+                GameTables.ParseTDailyConTbl(tbl);
+                return GameTables.CheckTDailyConTbl(tbl);
             }
             else if (type == ActivityType.DailyRecharged)
             {
 
 
                 //每日充值
-                var tbToken = CSVReader.LoadAsObjects<table_每日充值>(rowsData);
-                var result = GameTables.ParseTDailyRechargeTbl(tbToken);
-                return GameTables.CheckTDailyRechargeTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_每日充值>(rowsData);
+                GameTables.ParseTDailyRechargeTbl(tbl);
+                return GameTables.CheckTDailyRechargeTbl(tbl);
             }
             else if (type == ActivityType.PlayerLvReach)
             {
                 //等级活动
-                var tbToken = CSVReader.LoadAsObjects<table_等级活动>(rowsData);
-                var RET = GameTables.ParseTLvActivityTbl(tbToken);
-                return GameTables.CheckTLvActivityTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_等级活动>(rowsData);
+                var parsed = GameTables.ParseTLvActivityTbl(tbl);
+                return GameTables.CheckTLvActivityTbl(parsed);
             }
 
 
@@ -240,32 +240,32 @@ namespace MiviRen
             {
 
                 //充值49元送好礼
-                var tbToken = CSVReader.LoadAsObjects<table_充值49元>(rowsData);
-                var result = GameTables.ParseTRecharge49Tbl(tbToken);
-                return GameTables.CheckTRecharge49Tbl(result);
+                var tbl = CSVReader.LoadAsObjects<table_充值49元>(rowsData);
+                var parsed = GameTables.ParseTRecharge49Tbl(tbl);
+                return GameTables.CheckTRecharge49Tbl(parsed);
             }
 
             else if (type == ActivityType.MammonRabbit)
             {
                 //财神兔
-                var tbToken = CSVReader.LoadAsObjects<table_财神兔>(rowsData);
-                var result = GameTables.ParseTMammonRabbitTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_财神兔>(rowsData);
+                GameTables.ParseTMammonRabbitTbl(tbl);
                 return GameTables.CheckTMammonRabbitTbl();
             }
             else if (type == ActivityType.Collent)
             {
                 //年年集字
-                var tbToken = CSVReader.LoadAsObjects<table_集字活动>(rowsData);
-                var RET = GameTables.ParseTHuoCollentTbl(tbToken);
-                return GameTables.CheckTHuoCollentTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_集字活动>(rowsData);
+                var parsed = GameTables.ParseTHuoCollentTbl(tbl);
+                return GameTables.CheckTHuoCollentTbl(parsed);
             }
 
             else if (type == ActivityType.TDecennium)
             {
                 //十连福利
-                var tbToken = CSVReader.LoadAsObjects<table_十连福利>(rowsData);
-                var RET = GameTables.ParseTDecenniumTbl(tbToken);
-                return GameTables.CheckTDecenniumTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_十连福利>(rowsData);
+                var parsed = GameTables.ParseTDecenniumTbl(tbl);
+                return GameTables.CheckTDecenniumTbl(parsed);
             }
 
 
@@ -273,15 +273,15 @@ namespace MiviRen
             {
 
                 //登录有礼
-                var tbToken = CSVReader.LoadAsObjects<table_登录有礼>(rowsData);
-                var RET = GameTables.ParseTHuoPolitTbl(tbToken);
-                return GameTables.CheckTHuoPolitTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_登录有礼>(rowsData);
+                var parsed = GameTables.ParseTHuoPolitTbl(tbl);
+                return GameTables.CheckTHuoPolitTbl(parsed);
             }
 
             else if (type == ActivityType.GoldenEggs)
             {
                 //金蛋送礼
-                var tbToken = CSVReader.LoadAsObjects<table_金蛋送礼>(rowsData);
+                CSVReader.LoadAsObjects<table_金蛋送礼>(rowsData);
                 return true;
             }
 
@@ -290,50 +290,50 @@ namespace MiviRen
 
 
                 //天降钻石
-                var tbToken = CSVReader.LoadAsObjects<table_天降钻石>(rowsData);
+                CSVReader.LoadAsObjects<table_天降钻石>(rowsData);
                 return true;
             }
             else if (type == ActivityType.FirstGroupon)
             {
                 //首充团购
-                var tbToken = CSVReader.LoadAsObjects<table_首充团购>(rowsData);
-                var result = GameTables.ParseTFirstGrouponTbl(tbToken);
-                return GameTables.CheckTFirstGrouponTbl(result);
+                var tbl = CSVReader.LoadAsObjects<table_首充团购>(rowsData);
+                var parsed = GameTables.ParseTFirstGrouponTbl(tbl);
+                return GameTables.CheckTFirstGrouponTbl(parsed);
             }
 
             else if (type == ActivityType.OpenCompetition)
             {
 
                 //开服竞赛
-                var tbToken = CSVReader.LoadAsObjects<table_开服竞赛>(rowsData);
-                var RET = GameTables.ParseTOpenCompetitionTbl(tbToken);
-                return GameTables.CheckTOpenCompetitionTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_开服竞赛>(rowsData);
+                var parsed = GameTables.ParseTOpenCompetitionTbl(tbl);
+                return GameTables.CheckTOpenCompetitionTbl(parsed);
             }
             else if (type == ActivityType.MidCollent)
             {
 
                 //中秋集字
-                var tbToken = CSVReader.LoadAsObjects<table_中秋集字>(rowsData);
-                var RET = GameTables.ParseTHappyMidAutumnTbl(tbToken);
-                return GameTables.CheckTHappyMidAutumnTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_中秋集字>(rowsData);
+                var parsed = GameTables.ParseTHappyMidAutumnTbl(tbl);
+                return GameTables.CheckTHappyMidAutumnTbl(parsed);
             }
 
             else if (type == ActivityType.MidCakeMoon)
             {
 
                 //月饼活动
-                var tbToken = CSVReader.LoadAsObjects<table_月饼活动>(rowsData);
-                var RET = GameTables.ParseTMoonCakeTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_月饼活动>(rowsData);
+                var parsed = GameTables.ParseTMoonCakeTbl(tbl);
 
-                return GameTables.CheckTMoonCakeTbl(RET);
+                return GameTables.CheckTMoonCakeTbl(parsed);
             }
 
             else if (type == ActivityType.MidRet)
             {
                 //圆圆月饼
-                var tbToken = CSVReader.LoadAsObjects<table_圆圆月饼>(rowsData);
-                var RET = GameTables.ParseTYuanyuanTbl(tbToken);
-                return GameTables.CheckTYuanyuanTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_圆圆月饼>(rowsData);
+                GameTables.ParseTYuanyuanTbl(tbl);
+                return GameTables.CheckTYuanyuanTbl(tbl);
             }
 
             else if (type == ActivityType.RechargeDouble)
@@ -343,18 +343,18 @@ namespace MiviRen
             }
             else if (type == ActivityType.Consumption)
             {
-                var tbToken = CSVReader.LoadAsObjects<table_消费大血拼>(rowsData);
-                var RET = GameTables.ParseTHuoConsumptionTbl(tbToken);
-                return GameTables.CheckTHuoConsumptionTbl(RET);
+                var tbl = CSVReader.LoadAsObjects<table_消费大血拼>(rowsData);
+                var parsed = GameTables.ParseTHuoConsumptionTbl(tbl);
+                return GameTables.CheckTHuoConsumptionTbl(parsed);
             }
 
             else if (type == ActivityType.PrimeCharge)
             {
 
                 //至尊首充
-                var tbToken = CSVReader.LoadAsObjects<table_至尊首充>(rowsData);
-                var result = GameTables.ParseTPrimeRechargeTbl(tbToken);
-                return GameTables.CheckTPrimeRechargeTbl(result);
+                var tbl = CSVReader.LoadAsObjects<table_至尊首充>(rowsData);
+                var parsed = GameTables.ParseTPrimeRechargeTbl(tbl);
+                return GameTables.CheckTPrimeRechargeTbl(parsed);
             }
             else if (type == ActivityType.TestFree)
             {
@@ -371,18 +371,18 @@ namespace MiviRen
             {
 
                 //天天充值
-                var tbToken = CSVReader.LoadAsObjects<table_天天充值>(rowsData);
-                var result = GameTables.ParseTEverydayRechargeTbl(tbToken);
-                return GameTables.CheckTEverydayRechargeTbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_天天充值>(rowsData);
+                GameTables.ParseTEverydayRechargeTbl(tbl);
+                return GameTables.CheckTEverydayRechargeTbl(tbl);
             }
 
             else if (type == ActivityType.BigCompete)
             {
 
                 //开服大比拼
-                var tbToken = CSVReader.LoadAsObjects<table_开服大比拼>(rowsData);
-                var result = GameTables.ParseTBigCompeteTbl(tbToken);
-                return GameTables.CheckTBigCompeteTbl(result);
+                var tbl = CSVReader.LoadAsObjects<table_开服大比拼>(rowsData);
+                var parsed = GameTables.ParseTBigCompeteTbl(tbl);
+                return GameTables.CheckTBigCompeteTbl(parsed);
             }
 
             else if (type == ActivityType.VipBack)
@@ -402,16 +402,16 @@ namespace MiviRen
             else if (type == ActivityType.LuckZhuanPan)
             {
                 //幸运转盘
-                var tbToken = CSVReader.LoadAsObjects<table_幸运转盘>(rowsData);
-                var result = GameTables.ParseTLuckZhuanPanTbl(tbToken);
-                return GameTables.CheckTLuckZhuanPanTbl(result);
+                var tbl = CSVReader.LoadAsObjects<table_幸运转盘>(rowsData);
+                var parsed = GameTables.ParseTLuckZhuanPanTbl(tbl);
+                return GameTables.CheckTLuckZhuanPanTbl(parsed);
             }
             else if (type == ActivityType.lvAc2)
             {
                 //等级活动2
-                var tbToken = CSVReader.LoadAsObjects<table_等级活动2>(rowsData);
-                var RET = GameTables.ParseTLvActivity2Tbl(tbToken);
-                return GameTables.CheckTLvActivity2Tbl(tbToken);
+                var tbl = CSVReader.LoadAsObjects<table_等级活动2>(rowsData);
+                GameTables.ParseTLvActivity2Tbl(tbl);
+                return GameTables.CheckTLvActivity2Tbl(tbl);
             }
 
 
