@@ -249,7 +249,7 @@ namespace MiviRen
             string boundary = "--" + ct.Substring(ct.IndexOf("boundary=") + 9);
             List<MultipartFormData> datas = MultipartFormData.Parse(boundary, ctx.RawRequestBody);
             if (datas.Count != 1) throw new ServiceException(-10, "no upload file.");
-            string content = Encoding.GetEncoding(936/*简体中文*/).GetString(datas[0].Data);
+            string content = Encoding.GetEncoding("GBK").GetString(datas[0].Data);
             Log.Info(content);
             var vals = Util.ParseCSV(content, true);
             if (vals.Count < 2) throw new ServiceException(-10, "no data.");

@@ -733,7 +733,7 @@ namespace MiviRen
             var user = CheckSession(ctx, session);
             if (pid == null && string.IsNullOrEmpty(title))
             {
-                throw new ServiceException(1, "lack of condition");
+                throw new ServiceException(ErrorCode.LackOfParameter, "lack of condition");
             }
 
             var server = getServer(sid);

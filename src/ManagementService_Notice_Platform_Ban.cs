@@ -79,7 +79,7 @@ namespace MiviRen
             bool b = !pid.HasValue && string.IsNullOrEmpty(title);
             if (b)
             {
-                throw new ServiceException(1, "lack of condition");
+                throw new ServiceException(ErrorCode.LackOfParameter, "lack of condition");
             }
             ServerItem server = getServer(sid);
             List<MailData> lines = getMails(server, pid, title);
@@ -279,19 +279,19 @@ namespace MiviRen
         private void deleteNoticeById(ServerItem server, int sid, int id)
         {
             string sql = "delete from t_system_notice where sid=@p0 and id=@p1 and (state=@p2 or state=@p3);\r\nupdate t_system_notice set endTime=date_add(now(), interval @p4 second),state=@p5 where sid=@p0 and id=@p1 and (state=@p5 or state=@p6);";
-            ExecuteSQL(server, sql, server.sid, id, 3, 0, 120, 1, 2);
+            ExecuteSQL(server, sql, server.sid, id, (int)NoticeState.Ended, (int)NoticeState.New, 120, (int)NoticeState.Modified, (int)NoticeState.Started);
         }
 
         private void deleteNoticeByType(ServerItem server, int type)
         {
             string sql = "delete from t_system_notice where sid=@p0 and type=@p1 and (state=@p2 or state=@p3);\r\nupdate t_system_notice set endTime=date_add(now(), interval @p4 second),state=@p5 where sid=@p0 and type=@p1 and (state=@p5 or state=@p6);";
-            ExecuteSQL(server, sql, server.sid, type, 3, 0, 120, 1, 2);
+            ExecuteSQL(server, sql, server.sid, type, (int)NoticeState.Ended, (int)NoticeState.New, 120, (int)NoticeState.Modified, (int)NoticeState.Started);
         }
 
         private void deleteAllNotice(ServerItem server)
         {
             string sql = "delete from t_system_notice where sid=@p0 and (state=@p1 or state=@p2);\r\nupdate t_system_notice set endTime=date_add(now(), interval @p3 second),state=@p4 where sid=@p0 and (state=@p4 or state=@p5);";
-            ExecuteSQL(server, sql, server.sid, 3, 0, 120, 1, 2);
+            ExecuteSQL(server, sql, server.sid, (int)NoticeState.Ended, (int)NoticeState.New, 120, (int)NoticeState.Modified, (int)NoticeState.Started);
         }
 
         string Format(object v)
@@ -431,7 +431,7 @@ namespace MiviRen
             var servers = getServers(sids, ',');
             if (!pid.HasValue && !minLv.HasValue && !maxLv.HasValue && string.IsNullOrEmpty(name))
             {
-                throw new ServiceException(1, "lack of condition");
+                throw new ServiceException(ErrorCode.LackOfParameter, "lack of condition");
             }
             var all = new List<PlayerBanData>();
             for (int i = 0; i < servers.Count; i++)
