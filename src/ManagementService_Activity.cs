@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using MiviRen;
 
-// 122.(Player)GM - 活动配置
 namespace MiviRen
 {
     partial class ManagementService

@@ -29,7 +29,7 @@ namespace MiviRen {
     {
         /*********************************************************************/
         /**
-         * G027:获取玩家操作记录
+         * 获取玩家操作记录
          */
         List<OperationData> getPlayerOps(int sid, int pid, string startTime, string endTime, string operations)
         {
@@ -107,7 +107,7 @@ namespace MiviRen {
 
         /*********************************************************************/
         /**
-         * G007:查询玩家数量
+         * 查询玩家数量
          */
         int countPlayer(int? sid, int? pid, int? minlevel, int? maxlevel)
         {
@@ -153,7 +153,7 @@ namespace MiviRen {
 
         /*********************************************************************/
         /**
-         * G008:查询玩家详细信息
+         * 查询玩家详细信息
          */
         void IPlayerQueryProtocolImpl.queryPlayerDetailAsync(WebServiceContext ctx, string session, string sids, string name, int? pid, int? minlevel, int? maxlevel)
         {
@@ -288,7 +288,7 @@ namespace MiviRen {
 
         /*********************************************************************/
         /**
-         * G033:查询玩家信息
+         * 查询玩家信息
          */
         List<Dictionary<string, object>> getPlayer(int? sid, int? pid, int? minlevel, int? maxlevel)
         {
@@ -629,7 +629,7 @@ namespace MiviRen {
 
         /*********************************************************************/
         /**
-         * G003:查询玩家充值流水
+         * 查询玩家充值流水
          */
         void IPlayerRechargeProtocolImpl.queryRechargeAsync(WebServiceContext ctx, string session, string sids, int? pid, int? platform, string startTime, string endTime)
         {
