@@ -17,7 +17,7 @@ namespace MiviRen {
         /// Remembers the last file name given to loadItems so the lazy reload in suggest and
         /// InvalidResource can repeat it.
         /// </summary>
-        private static string folder;
+        private static string itemsFile;
         private static List<ItemData> _items;
         private static Dictionary<int, ItemData> _itemsDic;
 
@@ -29,7 +29,7 @@ namespace MiviRen {
         {
             // Stored before loading, so a failed load still leaves the name for a later lazy
             // retry.
-            folder = fn;
+            itemsFile = fn;
             // The catalogue file is read as GBK; reading it with another encoding would garble the
             // Chinese item names that suggest matches against.
             _items = CSVReader.LoadAsObjects<ItemData>(fn, "GBK");
@@ -51,7 +51,7 @@ namespace MiviRen {
             // Loads on first use, so the catalogue file name must have been set by an earlier
             // loadItems call.
             if(_items == null) {
-                loadItems(folder);
+                loadItems(itemsFile);
             }
             int id;
             // Int32.TryParse also accepts a leading sign or surrounding spaces, e.g. "-5" or "
@@ -76,7 +76,7 @@ namespace MiviRen {
         public static bool InvalidResource(int type)
         {
             if (_items == null) {
-                loadItems(folder);
+                loadItems(itemsFile);
             }
             ItemData item;
             // A lookup by key only; negative or zero types are simply reported as unknown unless
