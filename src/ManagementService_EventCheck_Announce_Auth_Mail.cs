@@ -701,21 +701,21 @@ namespace MiviRen
 
         int countMails(ServerItem server, int? pid, string title)
         {
-            var condition = "select count(id) from t_player_mails where sid=@p0";
+            var sql = "select count(id) from t_player_mails where sid=@p0";
 
             if (pid != null)
             {
-                condition += " and pid=@p1";
+                sql += " and pid=@p1";
             }
 
             if (!string.IsNullOrEmpty(title))
             {
-                condition += " and title like @p2";
+                sql += " and title like @p2";
             }
 
-            condition += ";";
+            sql += ";";
 
-            return ExecuteScalar<int>(server, condition, server.sid, pid, string.Format("%{0}%", title));
+            return ExecuteScalar<int>(server, sql, server.sid, pid, string.Format("%{0}%", title));
         }
 
         int countMails(List<ServerItem> servers, int? pid, string title)
@@ -760,21 +760,21 @@ namespace MiviRen
 
         List<MailData> getMails(ServerItem server, int? pid, string title)
         {
-            var condition = "select * from t_player_mails where sid=@p0";
+            var sql = "select * from t_player_mails where sid=@p0";
 
             if (pid != null)
             {
-                condition += " and pid=@p1";
+                sql += " and pid=@p1";
             }
 
             if (!string.IsNullOrEmpty(title))
             {
-                condition += " and title like @p2";
+                sql += " and title like @p2";
             }
 
-            condition += ";";
+            sql += ";";
 
-            var items = QueryObjects<MailData>(server, condition, server.sid, pid, string.Format("%{0}%", title));
+            var items = QueryObjects<MailData>(server, sql, server.sid, pid, string.Format("%{0}%", title));
 
             if (items != null)
             {

@@ -37,12 +37,12 @@ namespace MiviRen {
             var begin = DateTime.Now;
             var end = DateTime.Now;
             string[] ops = null;
-            startTime = startTime.Trim(new char[] { '\"' });
+            startTime = startTime.Trim('"');
             if (!string.IsNullOrEmpty(startTime))
             {
                 begin = DateTime.Parse(startTime);
             }
-            endTime = endTime.Trim(new char[] { '\"' });
+            endTime = endTime.Trim('"');
             if (!string.IsNullOrEmpty(endTime))
             {
                 end = DateTime.Parse(endTime);
@@ -65,15 +65,15 @@ namespace MiviRen {
         }
         List<OperationData> getPlayerOps(ServerItem server, int pid, DateTime start, DateTime end, string[] ops)
         {
-            string data = string.Format("select * from t_operation_log_{0} where sid=@p0 and pid=@p1 and time>=@p2 and time<@p3", start.ToString("yyyyMM"));
+            string sql = string.Format("select * from t_operation_log_{0} where sid=@p0 and pid=@p1 and time>=@p2 and time<@p3", start.ToString("yyyyMM"));
             var args = new List<object> { server.sid, pid, start, end };
             if (ops != null && ops.Length > 0)
             {
-                data += string.Format(" and operation in({0})", string.Join(",", ops.Select((op, index) => "@p" + (index + 4)).ToList()));
+                sql += string.Format(" and operation in({0})", string.Join(",", ops.Select((op, index) => "@p" + (index + 4)).ToList()));
                 args.AddRange(ops);
             }
-            data += ";";
-            return QueryObjects<OperationData>(server, data, args.ToArray());
+            sql += ";";
+            return QueryObjects<OperationData>(server, sql, args.ToArray());
         }
         void IPlayerOperationProtocolImpl.exportCSV(WebServiceContext ctx, string session, int sid, int pid, string startTime, string endTime, string operations, string fn)
         {
@@ -124,21 +124,21 @@ namespace MiviRen {
 
         int countPlayer(ServerItem server, int? pid, int? minlevel, int? maxlevel)
         {
-            string data = "select count(pid) from t_player where pid>0 and sid=@p0";
+            string sql = "select count(pid) from t_player where pid>0 and sid=@p0";
             if (pid.HasValue)
             {
-                data += " and pid=@p1";
+                sql += " and pid=@p1";
             }
             if (minlevel.HasValue)
             {
-                data += " and level>=@p2";
+                sql += " and level>=@p2";
             }
             if (maxlevel.HasValue)
             {
-                data += " and level<=@p3";
+                sql += " and level<=@p3";
             }
-            data += ";";
-            return ExecuteScalar<int>(server, data, server.sid, pid, minlevel, maxlevel);
+            sql += ";";
+            return ExecuteScalar<int>(server, sql, server.sid, pid, minlevel, maxlevel);
         }
 
         int countPlayer(List<ServerItem> servers, int? pid, int? minlevel, int? maxlevel)
@@ -177,33 +177,33 @@ namespace MiviRen {
 
         List<Dictionary<string, object>> queryPlayerDetailAsync(ServerItem server, string nickName, int? pid, int? minlevel, int? maxlevel)
         {
-            string data = "select t1.*,t2.* from t_player AS t1,t_player_storage AS t2";
-            data += " where t1.pid>0 and t1.sid=t2.sid and t1.pid=t2.pid";
-            data += " and t1.sid=@p0";
+            string sql = "select t1.*,t2.* from t_player AS t1,t_player_storage AS t2";
+            sql += " where t1.pid>0 and t1.sid=t2.sid and t1.pid=t2.pid";
+            sql += " and t1.sid=@p0";
             if (pid.HasValue)
             {
-                data += " and t1.pid=@p1";
+                sql += " and t1.pid=@p1";
             }
             if (minlevel.HasValue)
             {
-                data += " and t1.level>=@p2";
+                sql += " and t1.level>=@p2";
             }
             if (maxlevel.HasValue)
             {
-                data += " and t1.level<=@p3";
+                sql += " and t1.level<=@p3";
             }
             if (!string.IsNullOrEmpty(nickName))
             {
-                data += " and t1.name like @p4";
+                sql += " and t1.name like @p4";
             }
-            data += ";";
+            sql += ";";
             var profiles = new List<Dictionary<string, object>>();
             using (var con = new MySqlConnection(server.connectionString))
             {
                 try
                 {
                     con.Open();
-                    var reader = DatabaseMysql.ExecuteReader(con, data, server.sid, pid, minlevel, maxlevel, string.Format("%{0}%", nickName));
+                    var reader = DatabaseMysql.ExecuteReader(con, sql, server.sid, pid, minlevel, maxlevel, string.Format("%{0}%", nickName));
                     while (reader.Read())
                     {
                         var result = new Dictionary<string, object>();
@@ -305,29 +305,29 @@ namespace MiviRen {
 
         List<Dictionary<string, object>> getPlayer(ServerItem server, int? pid, int? minlevel, int? maxlevel)
         {
-            string data = "select t1.*,t2.* from t_player AS t1,t_player_storage AS t2";
-            data += " where t1.pid>0 and t1.sid=t2.sid and t1.pid=t2.pid";
-            data += " and t1.sid=@p0";
+            string sql = "select t1.*,t2.* from t_player AS t1,t_player_storage AS t2";
+            sql += " where t1.pid>0 and t1.sid=t2.sid and t1.pid=t2.pid";
+            sql += " and t1.sid=@p0";
             if (pid.HasValue)
             {
-                data += " and t1.pid=@p1";
+                sql += " and t1.pid=@p1";
             }
             if (minlevel.HasValue)
             {
-                data += " and level>=@p2";
+                sql += " and level>=@p2";
             }
             if (maxlevel.HasValue)
             {
-                data += " and level<=@p3";
+                sql += " and level<=@p3";
             }
-            data += ";";
+            sql += ";";
             var profiles = new List<Dictionary<string, object>>();
             using (var con = new MySqlConnection(server.connectionString))
             {
                 try
                 {
                     con.Open();
-                    var reader = DatabaseMysql.ExecuteReader(con, data, server.sid, pid, minlevel, maxlevel);
+                    var reader = DatabaseMysql.ExecuteReader(con, sql, server.sid, pid, minlevel, maxlevel);
                     while (reader.Read())
                     {
                         var result = new Dictionary<string, object>();
@@ -493,13 +493,13 @@ namespace MiviRen {
 
         List<PlayerAccountData> queryPlayerAccountAsync(ServerItem server, int? begin)
         {
-            string data = "select sid,pid,name,level,n3 as battleLv,vipExpired as createTime from t_player where pid>0";
+            string sql = "select sid,pid,name,level,n3 as battleLv,vipExpired as createTime from t_player where pid>0";
             if (begin.HasValue)
             {
-                data += " and pid>@p0";
+                sql += " and pid>@p0";
             }
-            data += ";";
-            var result = QueryObjects<PlayerAccountData>(server, data, begin);
+            sql += ";";
+            var result = QueryObjects<PlayerAccountData>(server, sql, begin);
             for (int i = 0, length = result.Count; i < length; i++)
             {
                 var list = DatabaseMysql.QueryObjects<AccountData>("select * from t_account where pid=@p0;", result[i].pid);
@@ -515,8 +515,8 @@ namespace MiviRen {
         string GetCondition(int? pid, int? sidMin, int? sidMax, int? platform, string startTime, string endTime)
         {
             var sql = "WHERE id>=0";
-            startTime = startTime.Trim(new char[] { '\"' });
-            endTime = endTime.Trim(new char[] { '\"' });
+            startTime = startTime.Trim('"');
+            endTime = endTime.Trim('"');
             if (!string.IsNullOrEmpty(startTime))
             {
                 sql += " AND time>=\'" + startTime + "\'";
@@ -546,25 +546,25 @@ namespace MiviRen {
 
         int count(ServerItem server, int? pid, int? platform, DateTime? startTime, DateTime? endTime)
         {
-            string data = "select count(*) from t_player_recharge where sid=@p0";
+            string sql = "select count(*) from t_player_recharge where sid=@p0";
             if (pid.HasValue && pid.Value > 0)
             {
-                data += " and pid=@p1";
+                sql += " and pid=@p1";
             }
             if (platform.HasValue)
             {
-                data += " and platform=@p2";
+                sql += " and platform=@p2";
             }
             if (startTime.HasValue)
             {
-                data += " and time>=@p3";
+                sql += " and time>=@p3";
             }
             if (endTime.HasValue)
             {
-                data += " and time<@p4";
+                sql += " and time<@p4";
             }
-            data += ";";
-            return ExecuteScalar<int>(server, data, server.sid, pid, platform, startTime, endTime);
+            sql += ";";
+            return ExecuteScalar<int>(server, sql, server.sid, pid, platform, startTime, endTime);
         }
 
         int count(List<ServerItem> servers, int? pid, int? platform, DateTime? startTime, DateTime? endTime)
@@ -595,25 +595,25 @@ namespace MiviRen {
 
         List<RechargeData> get(ServerItem server, int? pid, int? platform, DateTime? startTime, DateTime? endTime)
         {
-            string data = "select * from t_player_recharge where sid=@p0";
+            string sql = "select * from t_player_recharge where sid=@p0";
             if (pid.HasValue && pid.Value > 0)
             {
-                data += " and pid=@p1";
+                sql += " and pid=@p1";
             }
             if (platform.HasValue)
             {
-                data += " and platform=@p2";
+                sql += " and platform=@p2";
             }
             if (startTime.HasValue)
             {
-                data += " and time>=@p3";
+                sql += " and time>=@p3";
             }
             if (endTime.HasValue)
             {
-                data += " and time<@p4";
+                sql += " and time<@p4";
             }
-            data += ";";
-            return QueryObjects<RechargeData>(server, data, server.sid, pid, platform, startTime, endTime);
+            sql += ";";
+            return QueryObjects<RechargeData>(server, sql, server.sid, pid, platform, startTime, endTime);
         }
 
         List<RechargeData> get(List<ServerItem> servers, int? pid, int? platform, DateTime? startTime, DateTime? endTime)
@@ -635,8 +635,8 @@ namespace MiviRen {
         {
             var info = CheckSession(ctx, session, rechargeRoles);
             var sList = getServers(sids);
-            startTime = startTime.Trim(new char[] { '\"' });
-            endTime = endTime.Trim(new char[] { '\"' });
+            startTime = startTime.Trim('"');
+            endTime = endTime.Trim('"');
 
             DateTime? start = null;
             DateTime? end = null;
@@ -670,29 +670,29 @@ namespace MiviRen {
             {
                 platform = 0;
             }
-            string data = "select * from t_player_recharge where sid=@p0";
+            string sql = "select * from t_player_recharge where sid=@p0";
             if (pid.HasValue)
             {
-                data += " and pid=@p1";
+                sql += " and pid=@p1";
             }
             if (platform.HasValue)
             {
-                data += " and platform=@p2";
+                sql += " and platform=@p2";
             }
             if (startTime.HasValue)
             {
-                data += " and time>=@p3";
+                sql += " and time>=@p3";
             }
             if (endTime.HasValue)
             {
-                data += " and time<@p4";
+                sql += " and time<@p4";
             }
             if (!platform.HasValue)
             {
-                data += " and platform!=0";
+                sql += " and platform!=0";
             }
-            data += ";";
-            var list = QueryObjects<RechargeData>(server, data, server.sid, pid, platform, startTime, endTime);
+            sql += ";";
+            var list = QueryObjects<RechargeData>(server, sql, server.sid, pid, platform, startTime, endTime);
             return list;
         }
 
@@ -704,8 +704,8 @@ namespace MiviRen {
         {
             var info = CheckSession(ctx, session, rechargeRoles);
             var sList = getServers(sids);
-            startTime = startTime.Trim(new char[] { '\"' });
-            endTime = endTime.Trim(new char[] { '\"' });
+            startTime = startTime.Trim('"');
+            endTime = endTime.Trim('"');
 
             DateTime? start = null;
             DateTime? end = null;
