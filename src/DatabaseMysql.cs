@@ -244,7 +244,7 @@ namespace MiviRen
                 foreach (var param in outputParams)
                 {
                     var paramfield = type.GetField(param.Substring(1));
-                    var paramobj = (MySqlParameter)cmd.Parameters[param];
+                    var paramobj = cmd.Parameters[param];
                     if (paramobj.Value != DBNull.Value)
                         paramfield.SetValue(paramStruct, Convert.ChangeType(paramobj.Value, paramfield.FieldType));
                 }
@@ -366,7 +366,7 @@ namespace MiviRen
             return conn;
         }
 
-        #region async methods
+        #region methods that open their own connection
         public static void ExecuteSQL(string sqlText, params object[] parameters)
         {
             var conn = new MySqlConnection(ConnectionString);

@@ -115,7 +115,7 @@ namespace MiviRen
         {
             UserInfo user = CheckSession(ctx, session, UserType.只读用户, UserType.GM客服, UserType.运维操作, UserType.联运操作);
             var servers = getServers(sids, ',');
-            DateTime? start = null; ;
+            DateTime? start = null;
             if (!string.IsNullOrEmpty(beginTime))
             {
                 start = DateTime.Parse(beginTime);

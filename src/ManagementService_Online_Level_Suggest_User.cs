@@ -191,10 +191,8 @@ namespace MiviRen
             begin = begin.Date;
             end = end.Date.AddDays(1);
 
-            var items = new List<OnlineStatis>();
-
             // The half-open bound time<@p2 keeps rows from the day after end out of the result.
-            items = QueryObjects<OnlineStatis>(server, @"select * from t_online where sid=@p0 and time>=@p1 and time<@p2;", 
+            var items = QueryObjects<OnlineStatis>(server, @"select * from t_online where sid=@p0 and time>=@p1 and time<@p2;", 
                     server.sid, begin, end);
 
             // The server name is not stored in t_online, so it is filled from the ServerItem to

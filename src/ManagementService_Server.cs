@@ -154,7 +154,7 @@ namespace MiviRen
             string sql = "delete from gm_game_server where id=@p0 and sid=@p1;";
             DatabaseMysql.ExecuteSQL(sql, server.id, server.sid);
 
-            int removeCount = Servers.RemoveAll(s => s.id == server.id);
+            Servers.RemoveAll(s => s.id == server.id);
             ctx.SendResult(true);
         }
 

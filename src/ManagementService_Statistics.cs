@@ -63,10 +63,10 @@ namespace MiviRen
                 retain.rechargeAmount = ExecuteScalar<int>(server, "select sum(money) from t_player_recharge where platform>0 and sid=@p0 and time>=@p1 and time<@p2;", server.sid, dt, dtNext);
                 retain.regRechargeAmount = ExecuteScalar<int>(server, "select sum(t_player_recharge.money) from t_player_recharge left join t_player on(t_player_recharge.sid=t_player.sid and t_player_recharge.pid=t_player.pid) where t_player_recharge.platform>0 and t_player_recharge.sid=@p0 and t_player_recharge.time>=@p1 and t_player_recharge.time<@p2 and t_player.vipExpired>=@p1 and t_player.vipExpired<@p2;", server.sid, dt, dtNext);
 
-                retain.payRate = retain.activeUserCount != 0 ? ((float)retain.rechargeUserCount / (float)(retain.activeUserCount + retain.regUserCount)) : 0;
-                retain.regArpu = retain.regUserCount != 0 ? ((float)retain.regRechargeAmount / (float)retain.regUserCount) : 0;
-                retain.activeArpu = retain.activeUserCount != 0 ? ((float)retain.rechargeAmount / (float)(retain.activeUserCount + retain.regUserCount)) : 0;
-                retain.arppu = retain.rechargeUserCount != 0 ? ((float)retain.rechargeAmount / (float)retain.rechargeUserCount) : 0;
+                retain.payRate = retain.activeUserCount != 0 ? ((float)retain.rechargeUserCount / (retain.activeUserCount + retain.regUserCount)) : 0;
+                retain.regArpu = retain.regUserCount != 0 ? ((float)retain.regRechargeAmount / retain.regUserCount) : 0;
+                retain.activeArpu = retain.activeUserCount != 0 ? ((float)retain.rechargeAmount / (retain.activeUserCount + retain.regUserCount)) : 0;
+                retain.arppu = retain.rechargeUserCount != 0 ? ((float)retain.rechargeAmount / retain.rechargeUserCount) : 0;
 
                 if (dt.AddDays(1) < now)
                 {
