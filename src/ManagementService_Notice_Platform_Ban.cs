@@ -35,20 +35,16 @@ namespace MiviRen
             string sql = "select `sid`,`pid` from `t_player` where";
             var condition = " `pid`>0";
 
-            bool b1 = playerLv > 0;
-            bool b2 = battleLv > 0;
-            bool b3 = days > 0;
-
             condition += " and `sid`=@p0";
-            if (b1)
+            if (playerLv > 0)
             {
                 condition += " and `level`>=@p1";
             }
-            if (b2)
+            if (battleLv > 0)
             {
                 condition += " and `n3`>=@p2";
             }
-            if (b3)
+            if (days > 0)
             {
                 condition += " and DATEDIFF(now(),`lastActive`)<=@p3";
             }
@@ -76,8 +72,7 @@ namespace MiviRen
         void IPlayerMailProtocolImpl.exportCSV(WebServiceContext ctx, string session, int sid, int? pid, string title, string fn)
         {
             var user = CheckSession(ctx, session);
-            bool b = !pid.HasValue && string.IsNullOrEmpty(title);
-            if (b)
+            if (!pid.HasValue && string.IsNullOrEmpty(title))
             {
                 throw new ServiceException(ErrorCode.LackOfParameter, "lack of condition");
             }
